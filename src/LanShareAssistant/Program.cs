@@ -1,0 +1,48 @@
+using System;
+using System.Windows.Forms;
+using LanShareAssistant.Application.Accounts;
+using LanShareAssistant.Application.Devices;
+using LanShareAssistant.Application.Diagnostics;
+using LanShareAssistant.Application.Monitoring;
+using LanShareAssistant.Application.Shares;
+using LanShareAssistant.Domain;
+using LanShareAssistant.Infrastructure.Cryptography;
+using LanShareAssistant.Infrastructure.Platform;
+using LanShareAssistant.Infrastructure.Storage;
+using LanShareAssistant.Infrastructure.Transactions;
+using LanShareAssistant.UI.Shell;
+
+namespace LanShareAssistant
+{
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
+            System.Net.ServicePointManager.CheckCertificateRevocationList = true;
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            var appArguments = Environment.GetCommandLineArgs();
+            bool demoMode = Array.Exists(appArguments, value => value.Equals("--demo", StringComparison.OrdinalIgnoreCase));
+            try
+            {
+                using (var composition = demoMode
+                    ? ApplicationComposition.ForDemo()
+                    : ApplicationComposition.ForProduction())
+                {
+                    var form = composition.CreateMainForm();
+                    bool startInTray = Array.Exists(appArguments, value => value.Equals("--tray", StringComparison.OrdinalIgnoreCase));
+                    if (startInTray) composition.StartInTray(form);
+                    System.Windows.Forms.Application.Run(form);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("程序未能安全启动或运行。请检查系统权限和状态目录。\r\n\r\n" + ex.Message, "局域网共享助手", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                Environment.ExitCode = 1;
+            }
+        }
+
+    }
+}

@@ -1,0 +1,20 @@
+using System.Drawing;
+
+namespace LanShareAssistant.UI.Theme
+{
+    public static class StatusPalette
+    {
+        public static Color ColorFor(StatusKind kind)
+        {
+            switch (kind)
+            {
+                case StatusKind.Normal: return UiTheme.Success;
+                case StatusKind.Warning: return UiTheme.Warning;
+                case StatusKind.Error: return UiTheme.Error;
+                case StatusKind.Offline: return UiTheme.Muted;
+                case StatusKind.Busy: return UiTheme.Busy;
+                default: return UiTheme.Muted;
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace LanShareAssistant.Application.Monitoring
+{
+    public enum CollectorStatus
+    {
+        Success,
+        Failed,
+        Unavailable
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace LanShareAssistant.Contracts
+{
+    public interface IClock
+    {
+        DateTime UtcNow { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using LanShareAssistant.Domain;
+
+namespace LanShareAssistant.Contracts
+{
+    public interface IStateStore
+    {
+        AppState Load();
+        void Save(AppState state);
+    }
+}

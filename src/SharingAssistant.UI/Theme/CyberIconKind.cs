@@ -1,0 +1,32 @@
+namespace LanShareAssistant.UI.Theme
+{
+    public enum CyberIconKind
+    {
+        Add,
+        Overview,
+        Shares,
+        Accounts,
+        Logs,
+        Settings,
+        Connection,
+        Permissions,
+        Repair,
+        Remove,
+        ResetPassword,
+        Power,
+        Folder,
+        Drive,
+        Session,
+        File,
+        Offline,
+        Restore,
+        Exit,
+        Next,
+        Tray,
+        Save,
+        Copy,
+        Export,
+        Back,
+        Download
+    }
+}

@@ -1,0 +1,12 @@
+namespace LanShareAssistant.UI.Theme
+{
+    public enum StatusKind
+    {
+        Normal,
+        Warning,
+        Error,
+        Offline,
+        Busy,
+        Neutral
+    }
+}

@@ -1,0 +1,10 @@
+namespace LanShareAssistant.UI.Wizard
+{
+    public enum NetworkProfileKind
+    {
+        Unknown,
+        Private,
+        Public,
+        DomainAuthenticated
+    }
+}

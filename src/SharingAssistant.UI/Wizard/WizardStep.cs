@@ -1,0 +1,12 @@
+namespace LanShareAssistant.UI.Wizard
+{
+    public enum WizardStep
+    {
+        Target,
+        ShareInfo,
+        Accounts,
+        Permissions,
+        Network,
+        Review
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace LanShareAssistant.UI.Theme;
+
+public static class AppIconProvider
+{
+    public static Icon GetCopy()
+    {
+        try
+        {
+            Icon extracted = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+            if (extracted != null)
+            {
+                Icon copy = (Icon)extracted.Clone();
+                extracted.Dispose();
+                return copy;
+            }
+        }
+        catch (Exception)
+        {
+        }
+        return (Icon)SystemIcons.Application.Clone();
+    }
+}
