@@ -13,4 +13,8 @@ namespace LanShareAssistant.Domain
         public int Action { get; set; }
         public bool Enabled { get; set; }
     }
+
+    public static class FirewallProfiles { public const int Private = 2; }
+    public static class FirewallDirection { public const int Inbound = 1; }
+    public static class FirewallAction { public const int Allow = 1; }
 }

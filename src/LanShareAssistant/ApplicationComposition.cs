@@ -570,7 +570,7 @@ namespace LanShareAssistant
                     foreach (ManagedShare share in state.Shares.Where(item => item.Volume != null && !string.IsNullOrWhiteSpace(item.Volume.StableMountPath)))
                     {
                         DeviceRecoveryResult result = deviceRecovery.Reconcile(share);
-                        if (result.Status != DeviceRecoveryStatus.Ok) issues.Add(share.ShareName + "：" + result.Message);
+                        if (result.Status != DeviceRecoveryStatus.Online) issues.Add(share.ShareName + "：" + result.Message);
                     }
                 }
                 catch (Exception exception)
@@ -1055,7 +1055,7 @@ namespace LanShareAssistant
                 if (usbBacked)
                 {
                     DeviceRecoveryResult recovery = deviceRecovery.Reconcile(share);
-                    if (recovery.Status == DeviceRecoveryStatus.Ok)
+                    if (recovery.Status == DeviceRecoveryStatus.Online)
                         return ShareRepairCheck.Ok("共享在线，稳定挂载点和 SMB 路径均已验证。");
                     if (recovery.Status == DeviceRecoveryStatus.NeedsRepairConfirmation)
                         return ShareRepairCheck.PathRepair(recovery.Message, recovery.ExpectedPath, recovery.ActualPath);

@@ -6,10 +6,7 @@ using LanShareAssistant.Application.Diagnostics;
 using LanShareAssistant.Application.Monitoring;
 using LanShareAssistant.Application.Shares;
 using LanShareAssistant.Domain;
-using LanShareAssistant.Infrastructure.Cryptography;
-using LanShareAssistant.Infrastructure.Platform;
 using LanShareAssistant.Infrastructure.Storage;
-using LanShareAssistant.Infrastructure.Transactions;
 using LanShareAssistant.UI.Shell;
 
 namespace LanShareAssistant

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using LanShareAssistant.Application.Commands;
 using LanShareAssistant.Application.Validation;
 using LanShareAssistant.Domain;
 using LanShareAssistant.UI.Theme;
@@ -280,7 +279,7 @@ namespace LanShareAssistant.UI.Wizard
             }
             else if (model.CurrentStep == WizardStep.Network)
             {
-                model.NetworkProfile = network.Profile.SelectedIndex == 1 ? NetworkProfileKind.Public : network.Profile.SelectedIndex == 2 ? NetworkProfileKind.Domain : network.Profile.SelectedIndex == 3 ? NetworkProfileKind.Unknown : NetworkProfileKind.Private;
+                model.NetworkProfile = network.Profile.SelectedIndex == 1 ? NetworkProfileKind.Public : network.Profile.SelectedIndex == 2 ? NetworkProfileKind.DomainAuthenticated : network.Profile.SelectedIndex == 3 ? NetworkProfileKind.Unknown : NetworkProfileKind.Private;
                 ApplyValidation(model.NetworkProfile == NetworkProfileKind.Private ? WizardValidation.Success() : WizardValidation.Error("只有专用网络可以创建共享。"));
             }
             else ApplyValidation(model.CanGoNext ? WizardValidation.Success() : WizardValidation.Error("请至少为一个账号设置只读或读写权限。"));

@@ -11,11 +11,6 @@ namespace LanShareAssistant.Application.Devices
         Error
     }
 
-    public interface IPathProbe
-    {
-        bool DirectoryExists(string path);
-    }
-
     public enum VolumeMatchKind
     {
         Strong,

@@ -6,7 +6,6 @@ using LanShareAssistant.Application.Monitoring;
 using LanShareAssistant.Contracts;
 using LanShareAssistant.Domain;
 using LanShareAssistant.Infrastructure.Native;
-using LanShareAssistant.Infrastructure.Platform;
 
 namespace LanShareAssistant.Infrastructure.Sharing
 {

@@ -4,11 +4,7 @@ using LanShareAssistant.Contracts;
 using LanShareAssistant.Application.Devices;
 using LanShareAssistant.Application.Monitoring;
 using LanShareAssistant.Domain;
-using LanShareAssistant.Infrastructure.Platform;
-using LanShareAssistant.Infrastructure.Presentation;
-using LanShareAssistant.Infrastructure.Security;
 using LanShareAssistant.UI.Theme;
-using DevicePathValidator = LanShareAssistant.Application.Devices.PathValidator;
 
 namespace LanShareAssistant.UI.Dashboard
 {

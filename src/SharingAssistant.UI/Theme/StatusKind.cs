@@ -7,6 +7,9 @@ namespace LanShareAssistant.UI.Theme
         Error,
         Offline,
         Busy,
-        Neutral
+        Neutral,
+        Success,
+        Info,
+        Degraded
     }
 }

@@ -13,6 +13,9 @@ namespace LanShareAssistant.UI.Theme
                 case StatusKind.Error: return UiTheme.Error;
                 case StatusKind.Offline: return UiTheme.Muted;
                 case StatusKind.Busy: return UiTheme.Busy;
+                case StatusKind.Success: return UiTheme.Success;
+                case StatusKind.Info: return UiTheme.Primary;
+                case StatusKind.Degraded: return UiTheme.Warning;
                 default: return UiTheme.Muted;
             }
         }

@@ -10,7 +10,7 @@ public static class AppIconProvider
     {
         try
         {
-            Icon extracted = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+            Icon extracted = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
             if (extracted != null)
             {
                 Icon copy = (Icon)extracted.Clone();
