@@ -135,7 +135,7 @@ namespace LanShareAssistant.Application.Shares
             if (string.IsNullOrEmpty(relativePath)) return stablePath;
             var root = System.IO.Path.GetFullPath(stablePath);
             var combined = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, relativePath));
-            if (!combined.StartsWith(root.TrimEnd('\\') + @"\", System.StringComparison.OrdinalIgnoreCase)) throw new OperationFailedException("RELATIVE_PATH_INVALID", "USB 子目录不能跳出稳定挂载点。");
+            if (!combined.StartsWith(root.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase)) throw new OperationFailedException("RELATIVE_PATH_INVALID", "USB 子目录不能跳出稳定挂载点。");
             return combined;
         }
 

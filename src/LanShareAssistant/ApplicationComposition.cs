@@ -49,10 +49,14 @@ namespace LanShareAssistant
         private readonly SharePermissionCoordinator sharePermissions;
         private readonly ExitRecoveryCoordinator exitRecovery;
         private readonly SnapshotShareImpactProbe impactProbe;
-        private readonly WindowsVolumeGateway volumeGateway;
+        private readonly IVolumeGateway volumeGateway;
         private readonly ISmbShareGateway smbGateway;
+        private readonly IFirewallGateway firewallGateway;
         private readonly ISessionGateway sessionGateway;
         private readonly IOpenFileGateway openFileGateway;
+        private readonly ISmbSecurityGateway smbSecurityGateway;
+        private readonly IPerformanceGateway performanceGateway;
+        private readonly TargetPathValidator targetPaths;
         private readonly IStartupGateway startupGateway;
         private readonly StartupTaskSpec startupSpec;
         private readonly CapabilityReport capabilities;
@@ -93,10 +97,14 @@ namespace LanShareAssistant
             SharePermissionCoordinator sharePermissions,
             ExitRecoveryCoordinator exitRecovery,
             SnapshotShareImpactProbe impactProbe,
-            WindowsVolumeGateway volumeGateway,
+            IVolumeGateway volumeGateway,
             ISmbShareGateway smbGateway,
+            IFirewallGateway firewallGateway,
             ISessionGateway sessionGateway,
             IOpenFileGateway openFileGateway,
+            ISmbSecurityGateway smbSecurityGateway,
+            IPerformanceGateway performanceGateway,
+            TargetPathValidator targetPaths,
             IStartupGateway startupGateway,
             StartupTaskSpec startupSpec,
             CapabilityReport capabilities,
@@ -116,8 +124,12 @@ namespace LanShareAssistant
             this.impactProbe = impactProbe;
             this.volumeGateway = volumeGateway;
             this.smbGateway = smbGateway;
+            this.firewallGateway = firewallGateway;
             this.sessionGateway = sessionGateway;
             this.openFileGateway = openFileGateway;
+            this.smbSecurityGateway = smbSecurityGateway;
+            this.performanceGateway = performanceGateway;
+            this.targetPaths = targetPaths;
             this.startupGateway = startupGateway;
             this.startupSpec = startupSpec;
             this.capabilities = capabilities ?? new CapabilityReport();
@@ -132,33 +144,63 @@ namespace LanShareAssistant
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "LanShareAssistant");
             new StateDirectorySecurity().Ensure(root);
+            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            return ForHost(
+                root,
+                new WindowsLocalAccountGateway(),
+                new WindowsLogonRightsGateway(),
+                new WindowsVolumeGateway(Path.Combine(root, "Mounts")),
+                new WindowsSmbShareGateway(),
+                new WindowsFileSystemAclGateway(),
+                new WindowsFirewallGateway(),
+                new WindowsSessionGateway(),
+                new WindowsSmbOpenFileGateway(),
+                new WindowsSmbSecurityGateway(),
+                new WindowsPerformanceGateway(),
+                new WindowsStartupGateway(),
+                new WindowsCapabilityProbe().ReadCurrentMachine(),
+                new TargetPathValidator(
+                    Path.GetPathRoot(windows),
+                    windows,
+                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)),
+                new HttpUpdateGateway("https://updates.example/share/releases/latest.json"));
+        }
+
+        public static ApplicationComposition ForHost(
+            string root,
+            ILocalAccountGateway accountGateway,
+            ILogonRightsGateway logonRights,
+            IVolumeGateway volumes,
+            ISmbShareGateway smb,
+            IFileSystemAclGateway acl,
+            IFirewallGateway firewall,
+            ISessionGateway sessions,
+            IOpenFileGateway openFiles,
+            ISmbSecurityGateway smbSecurity,
+            IPerformanceGateway performance,
+            IStartupGateway startup,
+            CapabilityProbeInputs capabilityInputs,
+            TargetPathValidator targetPaths,
+            IUpdateGateway updateGateway)
+        {
             JsonStateStore state = new JsonStateStore(Path.Combine(root, "state.json"));
             JsonAuditLog audit = new JsonAuditLog(Path.Combine(root, "Logs", "audit.jsonl"));
-            WindowsLocalAccountGateway accountGateway = new WindowsLocalAccountGateway();
-            AccountCoordinator accountCoordinator = new AccountCoordinator(accountGateway, new WindowsLogonRightsGateway());
-            WindowsVolumeGateway volumes = new WindowsVolumeGateway(Path.Combine(root, "Mounts"));
-            WindowsSmbShareGateway smb = new WindowsSmbShareGateway();
-            WindowsFileSystemAclGateway acl = new WindowsFileSystemAclGateway();
-            WindowsFirewallGateway firewall = new WindowsFirewallGateway();
+            AccountCoordinator accountCoordinator = new AccountCoordinator(accountGateway, logonRights);
             RecoveryJournal journal = new RecoveryJournal(Path.Combine(root, "recovery.json"));
-            ShareCoordinator coordinator = new ShareCoordinator(volumes, acl, smb, firewall, new WindowsShareVerifier(smb), state, journal);
+            ShareCoordinator coordinator = new ShareCoordinator(volumes, acl, smb, firewall, new WindowsShareVerifier(smb), state, journal, targetPaths);
             SnapshotShareImpactProbe impactProbe = new SnapshotShareImpactProbe();
             ShareRemovalCoordinator removal = new ShareRemovalCoordinator(smb, acl, volumes, firewall, state, impactProbe, journal);
             SharePermissionCoordinator permissions = new SharePermissionCoordinator(smb, acl, state, journal);
             ExitRecoveryCoordinator exitRecovery = new ExitRecoveryCoordinator(smb, accountCoordinator, firewall, state, new FirewallRuleBuilder().Build("default"));
-            WindowsSessionGateway sessions = new WindowsSessionGateway();
-            WindowsSmbOpenFileGateway openFiles = new WindowsSmbOpenFileGateway();
-            WindowsStartupGateway startup = new WindowsStartupGateway();
             StartupTaskSpec startupSpec = new StartupTaskSpecBuilder().Build("default", System.Windows.Forms.Application.ExecutablePath);
-            WindowsCapabilityProbe capabilityProbe = new WindowsCapabilityProbe();
-            CapabilityReport capabilities = capabilityProbe.Evaluate(capabilityProbe.ReadCurrentMachine());
+            CapabilityReport capabilities = new WindowsCapabilityProbe().Evaluate(capabilityInputs);
             DeviceRecoveryCoordinator recovery = new DeviceRecoveryCoordinator(volumes, smb, new WindowsShareVerifier(smb), new WindowsPathProbe());
             bool recoveryBlocked = false;
             try { recoveryBlocked = journal.HasIncompleteTransactions(); }
             catch (Exception) { recoveryBlocked = true; }
             Version currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
-            UpdateCoordinator updateCoordinator = new UpdateCoordinator(
-                new HttpUpdateGateway("https://updates.example/share/releases/latest.json"), currentVersion);
+            UpdateCoordinator updateCoordinator = new UpdateCoordinator(updateGateway, currentVersion);
             return new ApplicationComposition(
                 true,
                 root,
@@ -172,8 +214,12 @@ namespace LanShareAssistant
                 impactProbe,
                 volumes,
                 smb,
+                firewall,
                 sessions,
                 openFiles,
+                smbSecurity,
+                performance,
+                targetPaths,
                 startup,
                 startupSpec,
                 capabilities,
@@ -194,6 +240,10 @@ namespace LanShareAssistant
                 root,
                 state,
                 audit,
+                null,
+                null,
+                null,
+                null,
                 null,
                 null,
                 null,
@@ -394,8 +444,8 @@ namespace LanShareAssistant
             monitoring = new MonitoringCoordinator(
                 sessionGateway,
                 openFileGateway,
-                new WindowsSmbSecurityGateway(),
-                new WindowsPerformanceGateway(),
+                smbSecurityGateway,
+                performanceGateway,
                 new SystemClock(),
                 null,
                 snapshot =>
@@ -624,6 +674,12 @@ namespace LanShareAssistant
             {
                 dialog.SubmitAccount += delegate(string user, string display, char[] password)
                 {
+                    ValidationResult nameValidation = new AccountNameValidator().Validate(user, stateStore.Load().Accounts.Select(item => item.UserName));
+                    if (!nameValidation.IsValid)
+                    {
+                        MessageBox.Show(mainForm, string.Join("\r\n", nameValidation.Errors.ToArray()), "账号名不可用");
+                        return false;
+                    }
                     OperationResult<ManagedAccount> result = accounts.Create(user, display, password);
                     if (!result.Succeeded)
                     {
@@ -785,17 +841,11 @@ namespace LanShareAssistant
                     }
 
                     IList<WizardShareTarget> targets = wizard.ShareTargets;
-                    TargetPathValidator targetValidator = new TargetPathValidator(
-                        Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)),
-                        Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-
                     List<string> invalidTargets = new List<string>();
                     List<string> riskyTargets = new List<string>();
                     foreach (WizardShareTarget target in targets)
                     {
-                        ValidationResult validation = targetValidator.Validate(target.TargetPath);
+                        ValidationResult validation = targetPaths.Validate(target.TargetPath);
                         if (!validation.IsValid) invalidTargets.Add(target.TargetPath + "：" + string.Join("；", validation.Errors.ToArray()));
                         if (validation.RequiresRiskConfirmation) riskyTargets.Add(target.TargetPath);
                     }
@@ -896,7 +946,7 @@ namespace LanShareAssistant
             IList<VolumeState> volumes = volumeGateway.List();
             AppState state = stateStore.Load();
             FirewallRuleSpec firewall = new FirewallRuleBuilder().Build("default");
-            bool firewallExisted = new WindowsFirewallGateway().Find(firewall.Name) != null;
+            bool firewallExisted = firewallGateway.Find(firewall.Name) != null;
             HashSet<string> stableMountsInCurrentState = new HashSet<string>(
                 state.Shares.Where(item => item.Volume != null).Select(item => item.Volume.VolumeGuid),
                 StringComparer.OrdinalIgnoreCase);
@@ -946,10 +996,10 @@ namespace LanShareAssistant
             if (string.IsNullOrWhiteSpace(candidate) || string.IsNullOrWhiteSpace(parent)) return false;
             try
             {
-                string full = Path.GetFullPath(candidate).TrimEnd('\\');
-                string root = Path.GetFullPath(parent).TrimEnd('\\');
+                string full = Path.GetFullPath(candidate).TrimEnd(Path.DirectorySeparatorChar);
+                string root = Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar);
                 return full.Equals(root, StringComparison.OrdinalIgnoreCase) ||
-                       full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase);
+                       full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)
             {
@@ -1721,10 +1771,10 @@ namespace LanShareAssistant
                 if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(root)) return false;
                 try
                 {
-                    string full = Path.GetFullPath(path).TrimEnd('\\');
-                    string normalizedRoot = Path.GetFullPath(root).TrimEnd('\\');
+                    string full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
+                    string normalizedRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
                     return full.Equals(normalizedRoot, StringComparison.OrdinalIgnoreCase) ||
-                           full.StartsWith(normalizedRoot + "\\", StringComparison.OrdinalIgnoreCase);
+                           full.StartsWith(normalizedRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
                 }
                 catch (Exception) { return false; }
             }
