@@ -7,6 +7,7 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Threading;
+using System.Xml;
 using LanShareAssistant.Domain;
 using LanShareAssistant.Infrastructure.Runtime;
 
