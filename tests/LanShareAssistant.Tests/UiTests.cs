@@ -4,6 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using LanShareAssistant.Domain;
+using LanShareAssistant.Infrastructure.Storage;
+using LanShareAssistant.StandIn;
+using LanShareAssistant.UI.Dashboard;
 using LanShareAssistant.UI.Shell;
 using LanShareAssistant.UI.Wizard;
 using Xunit;
@@ -37,6 +40,23 @@ namespace LanShareAssistant.Tests
                 foreach (string key in new[] { "overview", "shares", "accounts", "logs", "settings" })
                     Assert.True(form.HasPage(key), key);
                 Assert.Contains(Descendants(form).OfType<ListView>().SelectMany(list => list.Items.Cast<ListViewItem>()), item => item.Text == "OFFICE-DEMO");
+            }
+        }
+
+        [Fact]
+        public void OverviewSwitchesBetweenViewsAndKeepsTheChoiceInState()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "lsa-overview-" + Guid.NewGuid());
+            using (ApplicationComposition composition = StandInLauncher.Compose(folder, StandInLauncher.DefaultManifestUrl))
+            using (MainForm form = composition.CreateMainForm())
+            {
+                form.Show();
+                CardDashboardControl cards = Descendants(form).OfType<CardDashboardControl>().Single();
+                Assert.False(cards.Visible);
+                Descendants(form).OfType<Button>().Single(button => "segment:dashboard-cards".Equals(button.Tag)).PerformClick();
+                Assert.True(cards.Visible);
+                Assert.False(Descendants(form).OfType<OperationsDashboardControl>().Single().Visible);
+                Assert.Equal("Cards", new JsonStateStore(Path.Combine(folder, "state.json")).Load().Settings.DashboardMode);
             }
         }
 
