@@ -18,6 +18,7 @@ namespace LanShareAssistant.StandIn
         private static void Main(string[] args)
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
+            System.Net.ServicePointManager.CheckCertificateRevocationList = true;
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             string[] values = args.Where(value => !value.StartsWith("--", StringComparison.Ordinal)).ToArray();
