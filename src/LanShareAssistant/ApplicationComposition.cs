@@ -393,8 +393,8 @@ namespace LanShareAssistant
             EnsureTray(form);
             form.Shown += delegate
             {
-                form.Hide();
                 form.ShowInTaskbar = false;
+                form.Hide();
             };
         }
 
@@ -1467,8 +1467,8 @@ namespace LanShareAssistant
             {
                 args.Cancel = true;
                 EnsureTray(mainForm);
-                mainForm.Hide();
                 mainForm.ShowInTaskbar = false;
+                mainForm.Hide();
                 return;
             }
             forceExitRequested = false;

@@ -44,6 +44,28 @@ namespace LanShareAssistant.Tests
         }
 
         [Fact]
+        public void TrayStartHidesTheWindowClosingGoesToTrayAndTheMenuOpensOrExits()
+        {
+            using (ApplicationComposition composition = ApplicationComposition.ForDemo())
+            using (MainForm form = composition.CreateMainForm())
+            {
+                composition.StartInTray(form);
+                form.Show();
+                System.Windows.Forms.Application.DoEvents();
+                Assert.False(form.Visible);
+                NotifyIcon tray = (NotifyIcon)typeof(ApplicationComposition).GetField("trayIcon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(composition);
+                Assert.True(tray.Visible);
+                tray.ContextMenuStrip.Items[0].PerformClick();
+                Assert.True(form.Visible);
+                form.Close();
+                Assert.False(form.Visible);
+                Assert.False(form.IsDisposed);
+                tray.ContextMenuStrip.Items[1].PerformClick();
+                Assert.True(form.IsDisposed || !form.Visible);
+            }
+        }
+
+        [Fact]
         public void OverviewSwitchesBetweenViewsAndKeepsTheChoiceInState()
         {
             string folder = Path.Combine(Path.GetTempPath(), "lsa-overview-" + Guid.NewGuid());
