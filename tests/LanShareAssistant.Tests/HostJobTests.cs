@@ -261,6 +261,40 @@ namespace LanShareAssistant.Tests
             Assert.Equal(DeviceRecoveryStatus.Online, recovery.Reconcile(share).Status);
         }
 
+        private object Inspect(ManagedShare share)
+        {
+            return typeof(ApplicationComposition).GetMethod("InspectShare", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(composition, new object[] { share });
+        }
+
+        private static bool Flag(object check, string name)
+        {
+            return (bool)check.GetType().GetProperty(name).GetValue(check);
+        }
+
+        [Fact]
+        public void CheckFindsAMissingOrMovedShareAndTheRepairRestoresIt()
+        {
+            ManagedAccount reader = CreateAccount("share_reader");
+            string team = Folder("team");
+            Assert.True(CreateShare("团队", team, Grant(reader, AccessLevel.ReadOnly)).Succeeded);
+            ManagedShare share = State().Shares.Single();
+            Assert.True(Flag(Inspect(share), "Healthy"));
+            ISmbShareGateway smb = Part<ISmbShareGateway>("smbGateway");
+
+            host.Change(state => { state.Shares.Clear(); return 0; });
+            object missing = Inspect(share);
+            Assert.True(Flag(missing, "CanRepair") && Flag(missing, "Recreate"));
+            ShareCreateRequest restore = (ShareCreateRequest)typeof(ApplicationComposition).GetMethod("BuildShareRestoreRequest", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { share });
+            Assert.True(smb.Create(restore).Succeeded);
+            Assert.True(Flag(Inspect(share), "Healthy"));
+
+            host.Change(state => { state.Shares.Single().Path = Folder("elsewhere"); return 0; });
+            object moved = Inspect(share);
+            Assert.True(Flag(moved, "CanRepair") && !Flag(moved, "Recreate"));
+            Assert.True(smb.UpdatePath(share.ShareName, team).Succeeded);
+            Assert.True(Flag(Inspect(share), "Healthy"));
+        }
+
         [Fact]
         public void StartAtLogonIsSetAndClearedAndAForeignTaskIsRefused()
         {
