@@ -186,7 +186,7 @@ namespace LanShareAssistant.Infrastructure.Runtime
             }
         }
 
-        private static OperationResult Validate(StartupTaskSpec spec)
+        internal static OperationResult Validate(StartupTaskSpec spec)
         {
             if (spec == null || !Owned(spec, spec.Name) || spec.Arguments != "--tray" || !spec.RunHighest)
             {
@@ -211,7 +211,7 @@ namespace LanShareAssistant.Infrastructure.Runtime
             return OperationResult.Success();
         }
 
-        private static bool Owned(StartupTaskSpec spec, string name)
+        internal static bool Owned(StartupTaskSpec spec, string name)
         {
             if (spec == null || string.IsNullOrEmpty(name) || !name.StartsWith(NamePrefix, StringComparison.Ordinal))
             {

@@ -7,6 +7,7 @@ using System.Security.Principal;
 using System.Text;
 using LanShareAssistant.Contracts;
 using LanShareAssistant.Domain;
+using LanShareAssistant.Infrastructure.Accounts;
 
 namespace LanShareAssistant.StandIn
 {
@@ -81,25 +82,12 @@ namespace LanShareAssistant.StandIn
             if (account == null) return null;
             Guid accountId;
             string displayName;
-            bool createdByTool = TryParseMarker(account.Comment ?? string.Empty, out accountId, out displayName);
+            bool createdByTool = WindowsLocalAccountGateway.TryParseMarker(account.Comment ?? string.Empty, out accountId, out displayName);
             return new ManagedAccount
             {
                 AccountId = accountId, Sid = account.Sid, UserName = account.UserName,
                 DisplayName = displayName, Enabled = account.Enabled, CreatedByTool = createdByTool
             };
-        }
-
-        private static bool TryParseMarker(string comment, out Guid accountId, out string displayName)
-        {
-            accountId = Guid.Empty;
-            displayName = string.Empty;
-            if (!comment.StartsWith(MarkerPrefix, StringComparison.Ordinal)) return false;
-            string payload = comment.Substring(MarkerPrefix.Length);
-            int separator = payload.IndexOf(':');
-            string guid = separator < 0 ? payload : payload.Substring(0, separator);
-            if (!Guid.TryParse(guid, out accountId)) return false;
-            displayName = separator < 0 ? string.Empty : payload.Substring(separator + 1);
-            return true;
         }
 
         private static string Hash(char[] password)

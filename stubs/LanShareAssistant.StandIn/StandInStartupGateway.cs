@@ -1,7 +1,6 @@
 // Stand-in for Windows: the Task Scheduler root folder (Schedule.Service COM), answering as
 // WindowsStartupGateway does, against the scheduled tasks by name in host.json.
 using System;
-using System.IO;
 using LanShareAssistant.Contracts;
 using LanShareAssistant.Domain;
 using LanShareAssistant.Infrastructure.Runtime;
@@ -10,8 +9,6 @@ namespace LanShareAssistant.StandIn
 {
     public sealed class StandInStartupGateway : IStartupGateway
     {
-        private const string NamePrefix = "局域网共享助手-";
-        private const string DescriptionPrefix = "LanShareAssistant:";
         private readonly StandInHost host;
 
         public StandInStartupGateway(StandInHost host)
@@ -28,7 +25,7 @@ namespace LanShareAssistant.StandIn
 
         public OperationResult Ensure(StartupTaskSpec spec)
         {
-            OperationResult valid = Validate(spec);
+            OperationResult valid = WindowsStartupGateway.Validate(spec);
             if (!valid.Succeeded) return valid;
             return host.Change(state =>
             {
@@ -47,46 +44,10 @@ namespace LanShareAssistant.StandIn
             {
                 StartupTaskSpec existing = state.Tasks.Find(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
                 if (existing == null) return OperationResult.Success();
-                if (!Owned(existing, name)) return OperationResult.Failure("NOT_TOOL_STARTUP_TASK", "同名启动任务不属于本工具，拒绝删除。");
+                if (!WindowsStartupGateway.Owned(existing, name)) return OperationResult.Failure("NOT_TOOL_STARTUP_TASK", "同名启动任务不属于本工具，拒绝删除。");
                 state.Tasks.Remove(existing);
                 return OperationResult.Success();
             });
-        }
-
-        private static OperationResult Validate(StartupTaskSpec spec)
-        {
-            if (spec == null || !Owned(spec, spec.Name) || spec.Arguments != "--tray" || !spec.RunHighest)
-            {
-                return OperationResult.Failure("STARTUP_SPEC_INVALID", "登录启动任务规范无效。");
-            }
-
-            string executable;
-            try
-            {
-                executable = Path.GetFullPath(spec.Executable);
-            }
-            catch (Exception error)
-            {
-                return OperationResult.Failure("STARTUP_PATH_UNSAFE", error.Message);
-            }
-
-            string tempRoot = Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\') + "\\";
-            if (!File.Exists(executable) || executable.StartsWith(tempRoot, StringComparison.OrdinalIgnoreCase))
-            {
-                return OperationResult.Failure("STARTUP_PATH_UNSAFE", "程序路径不存在或位于临时目录。");
-            }
-            return OperationResult.Success();
-        }
-
-        private static bool Owned(StartupTaskSpec spec, string name)
-        {
-            if (spec == null || string.IsNullOrEmpty(name) || !name.StartsWith(NamePrefix, StringComparison.Ordinal))
-            {
-                return false;
-            }
-
-            string value = name.Substring(NamePrefix.Length);
-            return value.Length > 0 && spec.Description == DescriptionPrefix + value;
         }
     }
 }

@@ -155,7 +155,7 @@ namespace LanShareAssistant.Infrastructure.Network
         /// 必须满足所有权标记、入站、允许、TCP、端口 445、远程地址 LocalSubnet，以及只启用专用配置文件
         /// 任一偏离都拒绝写入，防止工具被误用为临时开放其他端口或扩大网络范围
         /// </summary>
-        private static OperationResult ValidateScope(FirewallRuleSpec spec)
+        internal static OperationResult ValidateScope(FirewallRuleSpec spec)
         {
             if (spec == null) return OperationResult.Failure("FIREWALL_SPEC_REQUIRED", "防火墙规则不能为空。");
             if (!IsOwnedRule(spec, spec.Name)) return OperationResult.Failure("FIREWALL_MARKER_REQUIRED", "防火墙规则缺少工具所有权标记。");
@@ -172,7 +172,7 @@ namespace LanShareAssistant.Infrastructure.Network
             return OperationResult.Success();
         }
 
-        private static bool IsOwnedRule(FirewallRuleSpec spec, string expectedName)
+        internal static bool IsOwnedRule(FirewallRuleSpec spec, string expectedName)
         {
             if (spec == null || string.IsNullOrEmpty(expectedName) || !expectedName.StartsWith(RuleNamePrefix, StringComparison.Ordinal) || spec.Grouping != ToolGrouping) return false;
             var machineSuffix = expectedName.Substring(RuleNamePrefix.Length);

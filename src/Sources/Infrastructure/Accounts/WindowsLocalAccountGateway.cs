@@ -166,7 +166,7 @@ namespace LanShareAssistant.Infrastructure.Accounts
             return OperationResult.Success();
         }
 
-        private static bool TryParseMarker(string comment, out Guid accountId, out string displayName)
+        internal static bool TryParseMarker(string comment, out Guid accountId, out string displayName)
         {
             accountId = Guid.Empty;
             displayName = string.Empty;
