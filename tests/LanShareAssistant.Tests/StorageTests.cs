@@ -52,9 +52,10 @@ namespace LanShareAssistant.Tests
         {
             string folder = TempFolder();
             File.WriteAllText(Path.Combine(folder, "recovery.json"), "{\"host\":\"OFFICE-PC\",\"ip\":\"192.168.1.23\",\"password\":\"p\"}");
+            new JsonAuditLog(Path.Combine(folder, "Logs", "audit.jsonl")).WriteResult("诊断包导出", "OK", new AuditField("clientName", "OFFICE-PC"));
             AppState state = new AppState();
             string zipPath = Path.Combine(folder, "out", "diag.zip");
-            new DiagnosticExporter(state, new CapabilityReport(), Path.Combine(folder, "recovery.json"), folder, new[] { "office-pc" }).Export(zipPath);
+            new DiagnosticExporter(state, new CapabilityReport(), Path.Combine(folder, "recovery.json"), Path.Combine(folder, "Logs"), new[] { "office-pc" }).Export(zipPath);
             using (ZipArchive zip = ZipFile.OpenRead(zipPath))
             {
                 string transactions = new StreamReader(zip.GetEntry("transactions.json").Open()).ReadToEnd();
@@ -62,6 +63,9 @@ namespace LanShareAssistant.Tests
                 Assert.DoesNotContain("192.168.1.23", transactions);
                 Assert.Contains("192.168.1.x", transactions);
                 Assert.DoesNotContain("password", transactions);
+                string log = new StreamReader(zip.GetEntry("logs/audit.jsonl").Open()).ReadToEnd();
+                Assert.Contains("诊断包导出", log);
+                Assert.DoesNotContain("OFFICE-PC", log);
             }
         }
     }

@@ -91,7 +91,7 @@ namespace LanShareAssistant.Application.Diagnostics
                 AddText(zip, "transactions.json", File.Exists(transactionPath) ? File.ReadAllText(transactionPath, Encoding.UTF8) : "{}");
                 if (!string.IsNullOrEmpty(auditDirectory) && Directory.Exists(auditDirectory))
                 {
-                    foreach (string file in Directory.GetFiles(auditDirectory, "audit-*.jsonl"))
+                    foreach (string file in Directory.GetFiles(auditDirectory, "audit.jsonl*"))
                         AddText(zip, "logs/" + Path.GetFileName(file), File.ReadAllText(file, Encoding.UTF8));
                 }
             }
