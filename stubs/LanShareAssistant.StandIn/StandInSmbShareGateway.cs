@@ -7,12 +7,12 @@ using System.Linq;
 using System.Security.Principal;
 using LanShareAssistant.Contracts;
 using LanShareAssistant.Domain;
+using LanShareAssistant.Infrastructure.Sharing;
 
 namespace LanShareAssistant.StandIn
 {
     public sealed class StandInSmbShareGateway : ISmbShareGateway
     {
-        private const string MarkerPrefix = "LanShareAssistant:";
         private readonly StandInHost host;
 
         public StandInSmbShareGateway(StandInHost host) { this.host = host; }
@@ -31,7 +31,7 @@ namespace LanShareAssistant.StandIn
         public OperationResult Create(ShareCreateRequest request)
         {
             if (request == null) return OperationResult.Failure("REQUEST_REQUIRED", "共享请求不能为空。");
-            if (!HasValidMarker(request.Description))
+            if (!WindowsSmbShareGateway.HasValidMarker(request.Description))
                 return OperationResult.Failure("SHARE_MARKER_REQUIRED", "共享说明缺少有效的工具标记。");
             if (string.IsNullOrWhiteSpace(request.ShareName) || string.IsNullOrWhiteSpace(request.TargetPath))
                 return OperationResult.Failure("SHARE_FIELDS_REQUIRED", "共享名和目标路径不能为空。");
@@ -61,7 +61,7 @@ namespace LanShareAssistant.StandIn
             {
                 HostShare share = FindShare(state, shareName);
                 if (share == null) return OperationResult.Failure("WIN32_2310", "读取 SMB 共享失败。此共享名不存在。");
-                if (!HasValidMarker(share.Remark)) return OperationResult.Failure("NOT_TOOL_SHARE", "只能修改本工具创建的共享。");
+                if (!WindowsSmbShareGateway.HasValidMarker(share.Remark)) return OperationResult.Failure("NOT_TOOL_SHARE", "只能修改本工具创建的共享。");
                 if (!Directory.Exists(stableTargetPath))
                     return OperationResult.Failure("WIN32_3", "更新 SMB 共享路径失败。系统找不到指定的路径。");
                 share.Path = stableTargetPath;
@@ -83,7 +83,7 @@ namespace LanShareAssistant.StandIn
             {
                 HostShare share = FindShare(state, shareName);
                 if (share == null) return OperationResult.Failure("WIN32_2310", "读取 SMB 共享失败。此共享名不存在。");
-                if (!HasValidMarker(share.Remark))
+                if (!WindowsSmbShareGateway.HasValidMarker(share.Remark))
                     return OperationResult.Failure("NOT_TOOL_SHARE", "只能修改本工具创建的共享。");
                 List<ShareAssignment> expected = Granted(expectedAssignments);
                 if (share.Access == null || share.Access.Count != expected.Count ||
@@ -101,7 +101,7 @@ namespace LanShareAssistant.StandIn
             {
                 HostShare share = FindShare(state, shareName);
                 if (share == null) return OperationResult.Failure("SHARE_NOT_FOUND", "找不到 SMB 共享。");
-                if (!HasValidMarker(share.Remark))
+                if (!WindowsSmbShareGateway.HasValidMarker(share.Remark))
                     return OperationResult.Failure("NOT_TOOL_SHARE", "只能删除本工具创建的共享。");
                 state.Shares.Remove(share);
                 return OperationResult.Success();
@@ -133,16 +133,6 @@ namespace LanShareAssistant.StandIn
         private static bool SameGrant(ShareAssignment left, ShareAssignment right)
         {
             return string.Equals(left.AccountSid, right.AccountSid, StringComparison.OrdinalIgnoreCase) && left.Access == right.Access;
-        }
-
-        private static bool HasValidMarker(string description)
-        {
-            if (string.IsNullOrEmpty(description) || !description.StartsWith(MarkerPrefix, StringComparison.Ordinal)) return false;
-            string idText = description.Substring(MarkerPrefix.Length);
-            if (idText.Length < 36) return false;
-            if (idText.Length > 36 && idText[36] != ':' && idText[36] != ' ' && idText[36] != '|') return false;
-            Guid value;
-            return Guid.TryParse(idText.Substring(0, 36), out value);
         }
     }
 }

@@ -488,7 +488,7 @@ namespace LanShareAssistant.Infrastructure.Sharing
                 pointer, typeof(NetApiNative.SHARE_INFO_502));
         }
 
-        private static bool HasValidMarker(string description)
+        internal static bool HasValidMarker(string description)
         {
             if (string.IsNullOrEmpty(description) || !description.StartsWith(MarkerPrefix, StringComparison.Ordinal)) return false;
             string idText = description.Substring(MarkerPrefix.Length);
