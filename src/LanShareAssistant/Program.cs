@@ -16,17 +16,22 @@ namespace LanShareAssistant
         [STAThread]
         private static void Main()
         {
+            bool demoMode = Array.Exists(Environment.GetCommandLineArgs(), value => value.Equals("--demo", StringComparison.OrdinalIgnoreCase));
+            Run(() => demoMode
+                    ? ApplicationComposition.ForDemo()
+                    : ApplicationComposition.ForProduction());
+        }
+
+        internal static void Run(Func<ApplicationComposition> compose)
+        {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
             System.Net.ServicePointManager.CheckCertificateRevocationList = true;
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             var appArguments = Environment.GetCommandLineArgs();
-            bool demoMode = Array.Exists(appArguments, value => value.Equals("--demo", StringComparison.OrdinalIgnoreCase));
             try
             {
-                using (var composition = demoMode
-                    ? ApplicationComposition.ForDemo()
-                    : ApplicationComposition.ForProduction())
+                using (var composition = compose())
                 {
                     var form = composition.CreateMainForm();
                     bool startInTray = Array.Exists(appArguments, value => value.Equals("--tray", StringComparison.OrdinalIgnoreCase));

@@ -1,9 +1,8 @@
 // Stand-in launcher: starts the real composition (ApplicationComposition.ForHost) on the stand-in
-// for Windows, then does what Program.Main does. Arguments: <state folder> [update manifest URL] [--tray].
+// for Windows, then runs it as Program.Main does (Program.Run). Arguments: <state folder> [update manifest URL] [--tray].
 using System;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using LanShareAssistant.Application.Validation;
 using LanShareAssistant.Infrastructure.Updates;
 
@@ -17,25 +16,8 @@ namespace LanShareAssistant.StandIn
         [STAThread]
         private static void Main(string[] args)
         {
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
-            System.Net.ServicePointManager.CheckCertificateRevocationList = true;
-            System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             string[] values = args.Where(value => !value.StartsWith("--", StringComparison.Ordinal)).ToArray();
-            try
-            {
-                using (ApplicationComposition composition = Compose(values.Length > 0 ? values[0] : "standin-state", values.Length > 1 ? values[1] : DefaultManifestUrl))
-                {
-                    var form = composition.CreateMainForm();
-                    if (Array.Exists(args, value => value.Equals("--tray", StringComparison.OrdinalIgnoreCase))) composition.StartInTray(form);
-                    System.Windows.Forms.Application.Run(form);
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show("程序未能安全启动或运行。请检查系统权限和状态目录。\r\n\r\n" + ex.Message, "局域网共享助手", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                Environment.ExitCode = 1;
-            }
+            Program.Run(() => Compose(values.Length > 0 ? values[0] : "standin-state", values.Length > 1 ? values[1] : DefaultManifestUrl));
         }
 
         public static ApplicationComposition Compose(string stateFolder, string manifestUrl)
