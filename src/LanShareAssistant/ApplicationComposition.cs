@@ -567,7 +567,7 @@ namespace LanShareAssistant
         private static bool PathsEqual(string left, string right)
         {
             if (string.IsNullOrEmpty(left) || string.IsNullOrEmpty(right)) return false;
-            return left.TrimEnd('\\').Equals(right.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+            return left.TrimEnd(Path.DirectorySeparatorChar).Equals(right.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
         }
 
         private void ApplySnapshot(RuntimeSnapshot snapshot, ShareHealth health)
@@ -931,6 +931,7 @@ namespace LanShareAssistant
                             if (createdNames.Count != 0)
                             {
                                 ApplyRuntimeToPages(latestSnapshot);
+                                RefreshAccounts(accountPage);
                                 if (monitoring != null) monitoring.NotifyOperationCompleted();
                             }
                             if (closeWizard || createdNames.Count != 0) wizard.Close();
@@ -962,16 +963,17 @@ namespace LanShareAssistant
                     .FirstOrDefault();
                 string volumeMount = management == null ? rootPath : management.CurrentMountPath ?? management.CurrentDriveLetter + "\\";
                 bool usbBacked = management != null && management.IsRemovable;
+                bool wholeVolume = PathsEqual(target.TargetPath, volumeMount);
                 ShareCreateCommand command = new ShareCreateCommand
                 {
                     ShareId = Guid.NewGuid(),
                     ShareName = target.ShareName,
                     Description = wizard.ShareDescription,
                     TargetPath = target.TargetPath,
-                    WholeVolumeConfirmed = PathsEqual(target.TargetPath, volumeMount),
+                    WholeVolumeConfirmed = wholeVolume,
                     UsesStableMount = usbBacked,
                     Volume = management == null ? null : management.Identity,
-                    RelativePath = usbBacked ? target.TargetPath.Substring(volumeMount.Length) : string.Empty,
+                    RelativePath = usbBacked && !wholeVolume ? target.TargetPath.Substring(volumeMount.Length) : string.Empty,
                     SupportsFileSystemAcls = management == null || SupportsAcls(management.Identity == null ? null : management.Identity.FileSystem),
                     FirewallRule = firewall,
                     FirewallRulePreviouslyExisted = firewallExisted,
@@ -1256,6 +1258,7 @@ namespace LanShareAssistant
                     if (removed.Succeeded)
                     {
                         ApplyRuntimeToPages(latestSnapshot);
+                        RefreshAccounts(accountPage);
                         if (monitoring != null) monitoring.NotifyOperationCompleted();
                     }
                 });

@@ -8,6 +8,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Threading;
 using System.Xml;
+using LanShareAssistant.Application.Monitoring;
 using LanShareAssistant.Domain;
 using LanShareAssistant.Infrastructure.Runtime;
 
@@ -114,6 +115,13 @@ namespace LanShareAssistant.StandIn
                 state.Normalize();
                 return state;
             }
+        }
+
+        /// <summary>A collector's read: a host state that cannot be read is the collector's failure, as its twin reports one.</summary>
+        public CollectorResult<T> Collect<T>(Func<HostState, T> read, string code, string reason)
+        {
+            try { return CollectorResult<T>.Success(read(Read())); }
+            catch (Exception exception) { return CollectorResult<T>.Failure(code, reason + exception.Message); }
         }
 
         public T Change<T>(Func<HostState, T> change)

@@ -15,7 +15,7 @@ namespace LanShareAssistant.StandIn
 
         public CollectorResult<IList<OpenFileState>> List()
         {
-            return CollectorResult<IList<OpenFileState>>.Success(host.Read().OpenFiles);
+            return host.Collect<IList<OpenFileState>>(state => state.OpenFiles, "SMB_OPEN_FILE_INVALID", "SMB 打开文件数据无效：");
         }
 
         public OperationResult Close(ulong fileId)

@@ -16,8 +16,9 @@ namespace LanShareAssistant.StandIn
 
         public CollectorResult<IList<SharePerformanceSample>> List()
         {
-            List<SharePerformanceSample> samples = host.Read().Throughput;
-            foreach (SharePerformanceSample sample in samples)
+            CollectorResult<IList<SharePerformanceSample>> samples = host.Collect<IList<SharePerformanceSample>>(state => state.Throughput, "SMB_COUNTER_INVALID", "SMB 性能计数器数据无效：");
+            if (samples.Status != CollectorStatus.Success) return samples;
+            foreach (SharePerformanceSample sample in samples.Value)
             {
                 if (sample.ReadBytesPerSecond < 0 || sample.WriteBytesPerSecond < 0)
                 {
@@ -25,7 +26,7 @@ namespace LanShareAssistant.StandIn
                 }
                 sample.CollectedAt = DateTime.UtcNow;
             }
-            return CollectorResult<IList<SharePerformanceSample>>.Success(samples);
+            return samples;
         }
     }
 }

@@ -15,7 +15,7 @@ namespace LanShareAssistant.StandIn
 
         public CollectorResult<IList<SessionState>> ListSessions()
         {
-            return CollectorResult<IList<SessionState>>.Success(host.Read().Sessions);
+            return host.Collect<IList<SessionState>>(state => state.Sessions, "SMB_CIM_INVALID", "SMB 安全会话数据无效：");
         }
     }
 }

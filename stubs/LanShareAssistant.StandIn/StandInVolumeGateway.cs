@@ -28,7 +28,7 @@ namespace LanShareAssistant.StandIn
         {
             return host.Read().Volumes.Where(volume => volume.Present && Directory.Exists(volume.MountPath)).Select(volume => new VolumeState
             {
-                CurrentMountPath = volume.MountPath,
+                CurrentMountPath = volume.MountPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
                 IsReady = true,
                 IsRemovable = volume.Removable,
                 Identity = new VolumeIdentity

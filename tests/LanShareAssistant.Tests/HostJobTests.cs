@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using LanShareAssistant.Application.Accounts;
 using LanShareAssistant.Application.Devices;
 using LanShareAssistant.Application.Shares;
@@ -12,6 +14,9 @@ using LanShareAssistant.Domain;
 using LanShareAssistant.Infrastructure.Network;
 using LanShareAssistant.Infrastructure.Runtime;
 using LanShareAssistant.StandIn;
+using LanShareAssistant.UI.Accounts;
+using LanShareAssistant.UI.Shell;
+using LanShareAssistant.UI.Wizard;
 using Xunit;
 
 namespace LanShareAssistant.Tests
@@ -22,6 +27,7 @@ namespace LanShareAssistant.Tests
         private readonly string folder = Path.Combine(Path.GetTempPath(), "lsa-host-" + Guid.NewGuid());
         private readonly StandInHost host;
         private ApplicationComposition composition;
+        private MainForm form;
 
         public HostJobTests()
         {
@@ -31,7 +37,36 @@ namespace LanShareAssistant.Tests
 
         public void Dispose()
         {
+            if (form != null) form.Dispose();
             composition.Dispose();
+        }
+
+        /// <summary>The production start's window on the stand-in, with its monitoring and USB watch running; every dialog it opens is answered with Yes/OK.</summary>
+        private void Open()
+        {
+            form = composition.CreateMainForm();
+            form.Show();
+            System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100 };
+            answer.Tick += delegate
+            {
+                foreach (Form dialog in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(item => item.Modal).ToList()) dialog.DialogResult = DialogResult.Yes;
+            };
+            form.Disposed += delegate { answer.Dispose(); };
+            answer.Start();
+        }
+
+        /// <summary>Runs the window until the snapshot it shows meets the condition.</summary>
+        private RuntimeSnapshot ShownWhen(Func<RuntimeSnapshot, bool> condition)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(20);
+            RuntimeSnapshot shown;
+            while (!condition(shown = Part<RuntimeSnapshot>("latestSnapshot")))
+            {
+                Assert.True(DateTime.UtcNow < deadline, "the window did not show the expected state in time");
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return shown;
         }
 
         private T Part<T>(string field)
@@ -185,7 +220,7 @@ namespace LanShareAssistant.Tests
         }
 
         [Fact]
-        public void ClosingAFileAndDisconnectingASessionChangeTheServer()
+        public void ClosingAFileAndDisconnectingTheListedSessionChangeTheServer()
         {
             host.Change(state =>
             {
@@ -194,13 +229,47 @@ namespace LanShareAssistant.Tests
                 state.OpenFiles.Add(new OpenFileState { FileId = 8, SessionId = 5, Path = "/data/b.txt", UserName = "share_reader", ClientName = "LAPTOP" });
                 return 0;
             });
+            Open();
+            SessionState listed = ShownWhen(snapshot => snapshot.OpenFiles.Count == 2).Sessions.Single();
             Assert.True(Part<IOpenFileGateway>("openFileGateway").Close(7).Succeeded);
             Assert.Equal(8UL, host.Read().OpenFiles.Single().FileId);
             ISessionGateway sessions = Part<ISessionGateway>("sessionGateway");
-            Assert.False(sessions.Disconnect("5", "OTHER-PC", "share_reader").Succeeded);
-            Assert.True(sessions.Disconnect("5", "LAPTOP", "share_reader").Succeeded);
+            Assert.False(sessions.Disconnect(listed.SessionId, "OTHER-PC", listed.UserName).Succeeded);
+            Assert.True(sessions.Disconnect(listed.SessionId, listed.ClientName, listed.UserName).Succeeded);
             Assert.Empty(host.Read().Sessions);
             Assert.Empty(host.Read().OpenFiles);
+        }
+
+        [Fact]
+        public void ADamagedHostShowsTheLastDataAsStaleWithTheCollectorsReasonUntilItIsRepaired()
+        {
+            host.Change(state => { state.Sessions.Add(new SessionState { SessionId = "5", ClientName = "LAPTOP", UserName = "share_reader" }); return 0; });
+            Open();
+            ShownWhen(snapshot => snapshot.Sessions.Count == 1 && !snapshot.IsStale);
+            string healthy = File.ReadAllText(host.FilePath);
+            File.WriteAllText(host.FilePath, "{ damaged");
+            RuntimeSnapshot stale = ShownWhen(snapshot => snapshot.IsStale);
+            Assert.Equal("LAPTOP", stale.Sessions.Single().ClientName);
+            Assert.Contains(stale.AccessIssues, issue => issue.StartsWith("SMB 打开文件数据无效：", StringComparison.Ordinal));
+            File.WriteAllText(host.FilePath, healthy);
+            ShownWhen(snapshot => !snapshot.IsStale && snapshot.AccessIssues.Count == 0);
+        }
+
+        [Fact]
+        public void TheAccountPageFollowsTheRemovalOfAShareSoItsAccountCanBeDeleted()
+        {
+            ManagedAccount reader = CreateAccount("share_reader");
+            Assert.True(CreateShare("团队", Folder("team"), Grant(reader, AccessLevel.ReadOnly)).Succeeded);
+            Open();
+            Func<AccountRow> row = () => (AccountRow)UiTests.Descendants(Part<AccountCenterControl>("accountPage")).OfType<ListView>().Single().Items[0].Tag;
+            Assert.Equal(new[] { "团队" }, row().AssignedShares);
+            UiTests.ButtonByText(form, "共享资源").PerformClick();
+            UiTests.ButtonByText(form, "撤销共享").PerformClick();
+            ShownWhen(snapshot => host.Read().Shares.Count == 0 && row().CanDelete);
+            UiTests.ButtonByText(form, "专用账号").PerformClick();
+            UiTests.Descendants(form).OfType<ListView>().Single(list => list.Items.Count == 1 && list.Items[0].Tag is AccountRow).Items[0].Selected = true;
+            UiTests.ButtonByText(form, "删除账号").PerformClick();
+            Assert.Empty(host.Read().Accounts);
         }
 
         [Fact]
@@ -222,12 +291,51 @@ namespace LanShareAssistant.Tests
             Assert.False(State().ExitRecovery.Pending);
         }
 
+        /// <summary>Plugs in a removable volume that the folder stands for, its mount path written as the README shows it.</summary>
+        private VolumeIdentity PlugIn(string usb)
+        {
+            VolumeIdentity identity = new VolumeIdentity { VolumeGuid = @"\\?\Volume{6a1b2c3d-0000-4000-8000-00000000a001}\", VolumeSerial = "1A2B", FileSystem = "NTFS", Label = "资料盘", Capacity = 1 << 30 };
+            host.Change(state => { state.Volumes.Add(new HostVolume { Identity = identity, MountPath = usb, Removable = true, Present = true }); return 0; });
+            return identity;
+        }
+
+        [Fact]
+        public void TheWizardsUsbTargetsGoUnderTheStableMountAndAnUnpluggedVolumeIsReportedAtStart()
+        {
+            string usb = Folder("usb");
+            string projects = Folder(Path.Combine("usb", "projects"));
+            PlugIn(usb);
+            ManagedAccount reader = CreateAccount("share_reader");
+            IList<ShareCreateCommand> commands;
+            using (ShareWizardForm wizard = new ShareWizardForm())
+            {
+                wizard.LoadAccounts(new[] { new WizardAccountRow { Sid = reader.Sid, UserName = reader.UserName } });
+                commands = (IList<ShareCreateCommand>)typeof(ApplicationComposition).GetMethod("BuildCommands", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(composition, new object[]
+                {
+                    wizard, new List<WizardShareTarget> { new WizardShareTarget { TargetPath = projects, ShareName = "项目" }, new WizardShareTarget { TargetPath = usb, ShareName = "U盘" } },
+                });
+            }
+            Assert.True(commands[0].UsesStableMount && !commands[0].WholeVolumeConfirmed);
+            Assert.Equal("projects", commands[0].RelativePath);
+            Assert.True(commands[1].UsesStableMount && commands[1].WholeVolumeConfirmed);
+            Assert.Equal(string.Empty, commands[1].RelativePath);
+            OperationResult created = Part<ShareCoordinator>("shares").Create(commands[0]);
+            Assert.True(created.Succeeded, created.Message);
+            Assert.Equal(Path.Combine(folder, "Mounts"), Path.GetDirectoryName(Path.GetDirectoryName(State().Shares.Single().StableTargetPath)));
+            File.WriteAllText(Path.Combine(projects, "plan.txt"), "plan");
+            Assert.True(File.Exists(Path.Combine(host.Read().Shares.Single().Path, "plan.txt")));
+
+            host.Change(state => { state.Volumes.Single().Present = false; return 0; });
+            Restart();
+            Open();
+            ShownWhen(snapshot => snapshot.AccessIssues.Any(issue => issue.StartsWith("项目：", StringComparison.Ordinal)));
+        }
+
         [Fact]
         public void UsbShareGoesOfflineComesBackAndAChangedPathNeedsRepair()
         {
             string usb = Folder("usb");
-            VolumeIdentity identity = new VolumeIdentity { VolumeGuid = @"\\?\Volume{6a1b2c3d-0000-4000-8000-00000000a001}\", VolumeSerial = "1A2B", FileSystem = "NTFS", Label = "资料盘", Capacity = 1 << 30 };
-            host.Change(state => { state.Volumes.Add(new HostVolume { Identity = identity, MountPath = usb, Removable = true, Present = true }); return 0; });
+            VolumeIdentity identity = PlugIn(usb);
             ManagedAccount reader = CreateAccount("share_reader");
             ShareCreateCommand command = new ShareCreateCommand
             {

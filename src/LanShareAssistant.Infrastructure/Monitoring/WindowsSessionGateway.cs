@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Management;
 using LanShareAssistant.Application.Monitoring;
 using LanShareAssistant.Contracts;
 using LanShareAssistant.Domain;
@@ -11,6 +12,7 @@ namespace LanShareAssistant.Infrastructure.Monitoring
 {
     public sealed class WindowsSessionGateway : ISessionGateway
     {
+        private const string ScopePath = @"\\.\ROOT\Microsoft\Windows\SMB";
         private readonly List<SessionState> latest = new List<SessionState>();
         private readonly object latestLock = new object();
 
@@ -54,6 +56,11 @@ namespace LanShareAssistant.Infrastructure.Monitoring
 
         public OperationResult Disconnect(string sessionId, string clientName, string userName)
         {
+            ulong smbSessionId;
+            if (ulong.TryParse(sessionId, out smbSessionId))
+            {
+                return DisconnectSmbSession(smbSessionId, clientName, userName);
+            }
             SessionState expected;
             lock (latestLock)
             {
@@ -70,6 +77,37 @@ namespace LanShareAssistant.Infrastructure.Monitoring
                 return OperationResult.Failure("WIN32_" + status, "断开 SMB 会话失败：" + new Win32Exception(status).Message);
             }
             return OperationResult.Success();
+        }
+
+        private static OperationResult DisconnectSmbSession(ulong sessionId, string clientName, string userName)
+        {
+            try
+            {
+                ManagementScope scope = ManagementQueryFactory.CreateScope(ScopePath);
+                scope.Connect();
+                using (ManagementObjectSearcher searcher = ManagementQueryFactory.CreateSearcher(scope, "SELECT SessionId, ClientComputerName, ClientUserName FROM MSFT_SmbSession WHERE SessionId = " + sessionId))
+                using (ManagementObjectCollection rows = searcher.Get())
+                {
+                    foreach (ManagementObject row in rows)
+                    {
+                        using (row)
+                        {
+                            ManagementRowReader reader = new ManagementRowReader(row);
+                            if (reader.String("ClientComputerName") != clientName || reader.String("ClientUserName") != userName)
+                            {
+                                continue;
+                            }
+                            row.InvokeMethod("ForceClose", null, new InvokeMethodOptions { Timeout = ManagementQueryFactory.Timeout });
+                            return OperationResult.Success();
+                        }
+                    }
+                }
+                return OperationResult.Failure("SESSION_SNAPSHOT_MISMATCH", "会话状态已变化，请刷新后重新确认。");
+            }
+            catch (Exception error)
+            {
+                return OperationResult.Failure("SMB_FORCE_CLOSE_FAILED", "强制断开 SMB 会话失败：" + error.Message);
+            }
         }
     }
 }

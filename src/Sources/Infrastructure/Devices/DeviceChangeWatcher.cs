@@ -17,7 +17,7 @@ namespace LanShareAssistant.Infrastructure.Devices
         public DeviceChangeWatcher()
         {
             debounce = new System.Threading.Timer(state => RaiseVolumesChanged(), null, Timeout.Infinite, Timeout.Infinite);
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = string.Empty });
         }
 
         public event EventHandler VolumesChanged;
@@ -46,7 +46,8 @@ namespace LanShareAssistant.Infrastructure.Devices
         {
             if (Interlocked.Exchange(ref disposed, 1) != 0) return;
             debounce.Dispose();
-            DestroyHandle();
+            try { DestroyHandle(); }
+            catch (InvalidCastException) { ReleaseHandle(); } // Mono's X11 driver destroys only windows that belong to a control.
         }
     }
 }
