@@ -67,16 +67,18 @@ namespace LanShareAssistant.UI.Shares
                 ManagedAccount? account = null; foreach (var candidate in state.Accounts) if (candidate.Sid == assignment.AccountSid) { account = candidate; break; }
                 var item = new ListViewItem(share.ShareName); item.SubItems.Add(account == null ? "未知账号" : account.UserName); item.SubItems.Add(assignment.Access == AccessLevel.ReadWrite ? "读写" : "只读"); permissions.Items.Add(item);
             }
+            var selectedSession = SelectedSession?.SessionId;
             connections.Items.Clear();
             foreach (var session in snapshot.Sessions)
             {
                 var item = new ListViewItem(session.ClientName ?? session.ClientAddress); item.Tag = session; item.SubItems.Add(session.UserName ?? string.Empty);
-                item.SubItems.Add(((int)session.ConnectedDuration.TotalMinutes) + " 分钟"); connections.Items.Add(item);
+                item.SubItems.Add(((int)session.ConnectedDuration.TotalMinutes) + " 分钟"); connections.Items.Add(item); item.Selected = session.SessionId == selectedSession;
             }
+            var selectedFile = SelectedFile?.FileId;
             files.Items.Clear();
             foreach (var file in snapshot.OpenFiles)
             {
-                var item = new ListViewItem(file.ShareRelativePath ?? file.Path); item.Tag = file; item.SubItems.Add(file.UserName ?? string.Empty); item.SubItems.Add(file.LockCount.ToString()); files.Items.Add(item);
+                var item = new ListViewItem(file.ShareRelativePath ?? file.Path); item.Tag = file; item.SubItems.Add(file.UserName ?? string.Empty); item.SubItems.Add(file.LockCount.ToString()); files.Items.Add(item); item.Selected = file.FileId == selectedFile;
             }
         }
         public static string BuildConnectionGuide(string share, string host, string ip, string accountLines)
