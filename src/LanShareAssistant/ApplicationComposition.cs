@@ -799,9 +799,13 @@ namespace LanShareAssistant
             WriteAudit("账号删除", result, new AuditField("userName", selected.UserName));
             if (result.Succeeded)
             {
-                AppState state = stateStore.Load();
-                state.Accounts.RemoveAll(item => item.Sid == selected.Sid);
-                stateStore.Save(state);
+                try
+                {
+                    AppState state = stateStore.Load();
+                    state.Accounts.RemoveAll(item => item.Sid == selected.Sid);
+                    stateStore.Save(state);
+                }
+                catch (Exception exception) { result = OperationResult.Failure("ACCOUNT_STATE_SAVE_FAILED", "账号已删除，但工具状态保存失败。" + exception.Message); }
                 RefreshAccounts(accountPage);
                 ApplyRuntimeToPages(latestSnapshot);
             }

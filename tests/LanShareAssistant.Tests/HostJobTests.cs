@@ -296,6 +296,12 @@ namespace LanShareAssistant.Tests
             Assert.Equal("团队", host.Read().Shares.Single().Name);
             Assert.True(host.Read().Accounts.Single().Enabled);
             Assert.False(State().ExitRecovery.Pending);
+
+            // A share of that name that no longer is the tool's own (here pointed elsewhere) is left standing.
+            host.Change(state => { state.Shares.Single().Path = Folder("elsewhere"); return 0; });
+            ExitRecoverySummary conflict = Part<ExitRecoveryCoordinator>("exitRecovery").Suspend(true, false);
+            Assert.Contains("同名共享已存在", conflict.Errors.Single());
+            Assert.Equal(Folder("elsewhere"), host.Read().Shares.Single().Path);
         }
 
         /// <summary>Plugs in a removable volume that the folder stands for, its mount path written as the README shows it.</summary>

@@ -97,7 +97,11 @@ namespace LanShareAssistant.Infrastructure.Monitoring
                             {
                                 continue;
                             }
-                            row.InvokeMethod("ForceClose", null, new InvokeMethodOptions { Timeout = ManagementQueryFactory.Timeout });
+                            using (ManagementBaseObject output = row.InvokeMethod("ForceClose", null, new InvokeMethodOptions { Timeout = ManagementQueryFactory.Timeout }))
+                            {
+                                uint status = Convert.ToUInt32(output["ReturnValue"]);
+                                if (status != 0) return OperationResult.Failure("SMB_FORCE_CLOSE_FAILED", "强制断开 SMB 会话失败，状态码：" + status);
+                            }
                             return OperationResult.Success();
                         }
                     }

@@ -25,6 +25,7 @@ namespace LanShareAssistant.UI.Wizard
         private readonly AccountStepControl accountStep = new AccountStepControl();
         private readonly PermissionStepControl permissionStep = new PermissionStepControl();
         private readonly Label[] stepLabels = new Label[6];
+        private readonly Font stepFont = UiTheme.Font(9), activeStepFont = UiTheme.Font(9, FontStyle.Bold);
         private bool syncingPermissions;
         private readonly Label stepHeading = new Label();
         private readonly Label stepHint = new Label();
@@ -46,6 +47,7 @@ namespace LanShareAssistant.UI.Wizard
             MinimumSize = new Size(900, 600);
             UiTheme.Apply(this);
             Shown += delegate { FitToWorkingArea(this); };
+            Disposed += delegate { foreach (var step in steps) step.Dispose(); };
             steps.Add(target);
             steps.Add(info);
             steps.Add(accountStep);
@@ -248,7 +250,7 @@ namespace LanShareAssistant.UI.Wizard
                 var active = i == (int)model.CurrentStep;
                 stepLabels[i].BackColor = active ? UiTheme.Selection : UiTheme.Canvas;
                 stepLabels[i].ForeColor = active ? UiTheme.Primary : UiTheme.NavigationMuted;
-                stepLabels[i].Font = UiTheme.Font(9, active ? FontStyle.Bold : FontStyle.Regular);
+                stepLabels[i].Font = active ? activeStepFont : stepFont;
             }
             if (model.CurrentStep == WizardStep.Review) review.Review.Text = "批量目标（" + info.Targets.Count + "）：\r\n" + string.Join("\r\n", info.Targets.Select(item => item.ShareName + "  ←  " + item.TargetPath).ToArray()) + "\r\n\r\n账号权限（应用到全部目标）：\r\n" + model.BuildReviewText() + "\r\n\r\n网络：专用网络 / LocalSubnet / TCP 445";
             ValidateCurrent();

@@ -19,6 +19,7 @@ namespace LanShareAssistant.UI.Dashboard
         private readonly OpenFileListControl files = new OpenFileListControl();
         private readonly ListView traffic = new CyberListView { EmptyTitle = "暂无传输数据", EmptyDescription = "共享产生读写后，这里会显示每个共享的速度与峰值。", EmptyIcon = CyberIconKind.Shares };
         private readonly IDictionary<string, TrendBuffer> trends = new Dictionary<string, TrendBuffer>(StringComparer.OrdinalIgnoreCase);
+        private readonly Font captionFont = UiTheme.Font(8.5f), valueFont = UiTheme.Font(14f, FontStyle.Bold);
 
         public event EventHandler DisconnectRequested, CloseFileRequested;
 
@@ -114,8 +115,8 @@ namespace LanShareAssistant.UI.Dashboard
         private void AddMetric(string caption, string value, Color color, int width)
         {
             CyberPanel card = new CyberPanel { Size = new Size(width, 80), Margin = new Padding(0, 0, 12, 0), BackColor = UiTheme.Surface, CornerRadius = 12 };
-            card.Controls.Add(new Label { Text = caption, Location = new Point(16, 12), Size = new Size(width - 32, 20), ForeColor = UiTheme.Muted, Font = UiTheme.Font(8.5f) });
-            card.Controls.Add(new Label { Text = value, Location = new Point(16, 36), Size = new Size(width - 32, 32), AutoEllipsis = true, ForeColor = color, Font = UiTheme.Font(14f, FontStyle.Bold) });
+            card.Controls.Add(new Label { Text = caption, Location = new Point(16, 12), Size = new Size(width - 32, 20), ForeColor = UiTheme.Muted, Font = captionFont });
+            card.Controls.Add(new Label { Text = value, Location = new Point(16, 36), Size = new Size(width - 32, 32), AutoEllipsis = true, ForeColor = color, Font = valueFont });
             metrics.Controls.Add(card);
         }
 

@@ -166,7 +166,7 @@ namespace LanShareAssistant.Application.Monitoring
             {
                 auditWarning("监控任务在 5 秒内未停止，应用将继续退出。");
             }
-            if (completed) { cancellation.Dispose(); idle.Dispose(); }
+            if (completed && Interlocked.CompareExchange(ref collecting, 1, 0) == 0) { cancellation.Dispose(); idle.Dispose(); }
         }
     }
 }

@@ -95,7 +95,11 @@ namespace LanShareAssistant.Application.Shares
                     SmbShareState current = this.shares.Find(share.ShareName);
                     OperationResult result = current == null
                         ? OperationResult.Success()
-                        : this.shares.Delete(share.ShareName);
+                        : IsExpectedShare(current, share)
+                            ? this.shares.Delete(share.ShareName)
+                            : OperationResult.Failure(
+                                "SHARE_NAME_CONFLICT",
+                                "同名共享已存在，但路径或所有权标记与退出计划不一致。");
                     if (result.Succeeded) { summary.SharesCompleted++; }
                     else { summary.Errors.Add(share.ShareName + "：" + result.Message); }
                 }

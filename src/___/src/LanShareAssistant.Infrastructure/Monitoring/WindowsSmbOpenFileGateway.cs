@@ -93,8 +93,10 @@ namespace LanShareAssistant.Infrastructure.Monitoring
                 var scope = ManagementQueryFactory.CreateScope(ScopePath);
                 scope.Connect();
                 using (var file = new ManagementObject(scope, new ManagementPath(path), null))
+                using (var output = file.InvokeMethod("ForceClose", null, new InvokeMethodOptions { Timeout = ManagementQueryFactory.Timeout }))
                 {
-                    file.InvokeMethod("ForceClose", null, new InvokeMethodOptions { Timeout = ManagementQueryFactory.Timeout });
+                    var status = Convert.ToUInt32(output["ReturnValue"]);
+                    if (status != 0) return OperationResult.Failure("SMB_FORCE_CLOSE_FAILED", "强制关闭 SMB 文件失败，状态码：" + status);
                 }
                 return OperationResult.Success();
             }
