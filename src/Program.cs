@@ -1,13 +1,5 @@
 using System;
 using System.Windows.Forms;
-using LanShareAssistant.Application.Accounts;
-using LanShareAssistant.Application.Devices;
-using LanShareAssistant.Application.Diagnostics;
-using LanShareAssistant.Application.Monitoring;
-using LanShareAssistant.Application.Shares;
-using LanShareAssistant.Domain;
-using LanShareAssistant.Infrastructure.Storage;
-using LanShareAssistant.UI.Shell;
 
 namespace LanShareAssistant
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using LanShareAssistant.Domain;
 
 namespace LanShareAssistant.Contracts
 {

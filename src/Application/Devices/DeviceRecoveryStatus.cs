@@ -1,5 +1,3 @@
-using LanShareAssistant.Domain;
-
 namespace LanShareAssistant.Application.Devices
 {
     public enum DeviceRecoveryStatus

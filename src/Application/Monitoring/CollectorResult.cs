@@ -1,5 +1,3 @@
-using LanShareAssistant.Domain;
-
 namespace LanShareAssistant.Application.Monitoring
 {
     public sealed class CollectorResult<T>

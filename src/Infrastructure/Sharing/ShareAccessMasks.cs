@@ -1,12 +1,3 @@
-using System.Management;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using LanShareAssistant.Application.Diagnostics;
-using LanShareAssistant.Application.Monitoring;
-using LanShareAssistant.Contracts;
-using LanShareAssistant.Domain;
-using LanShareAssistant.Infrastructure.Native;
-
 namespace LanShareAssistant.Infrastructure.Sharing
 {
     public static class ShareAccessMasks

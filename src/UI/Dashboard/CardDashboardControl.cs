@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;using System.Drawing;using System.IO;using System.Linq;using System.Windows.Forms;
+using System;using System.Drawing;using System.IO;using System.Linq;using System.Windows.Forms;
 using LanShareAssistant.Domain;using LanShareAssistant.UI.Theme;
 namespace LanShareAssistant.UI.Dashboard{
  public sealed class CardDashboardControl:UserControl{readonly Label summary;readonly FlowLayoutPanel cards;readonly Font titleFont=UiTheme.Font(13,FontStyle.Bold),speedFont=UiTheme.Font(8,FontStyle.Regular);public CardDashboardControl(){Dock=DockStyle.Fill;BackColor=UiTheme.Canvas;summary=new Label{Dock=DockStyle.Fill,Padding=new Padding(18,0,18,0),BackColor=UiTheme.Surface,ForeColor=UiTheme.Text,TextAlign=ContentAlignment.MiddleLeft,Font=UiTheme.Font(10,FontStyle.Regular)};CyberPanel panel=new CyberPanel{Dock=DockStyle.Top,Height=40,BackColor=UiTheme.Surface,CornerRadius=12,ShowBorder=false};panel.Controls.Add(summary);cards=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoScroll=true,Padding=new Padding(0,16,0,0),BackColor=UiTheme.Canvas,WrapContents=true};Controls.Add(cards);Controls.Add(panel);}

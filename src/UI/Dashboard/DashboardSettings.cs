@@ -1,10 +1,4 @@
 using System;
-using System.Windows.Forms;
-using LanShareAssistant.Contracts;
-using LanShareAssistant.Application.Devices;
-using LanShareAssistant.Application.Monitoring;
-using LanShareAssistant.Domain;
-using LanShareAssistant.UI.Theme;
 
 namespace LanShareAssistant.UI.Dashboard
 {

@@ -1,17 +1,6 @@
-using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Drawing;
 using System.Linq;
-using System.Management;
-using System.Windows.Forms;
-using LanShareAssistant.Application.Accounts;
-using LanShareAssistant.Application.Shares;
 using LanShareAssistant.Domain;
-using LanShareAssistant.Infrastructure.Accounts;
-using LanShareAssistant.Infrastructure.Monitoring;
-using LanShareAssistant.Infrastructure.Sharing;
-using LanShareAssistant.UI.Theme;
 
 namespace LanShareAssistant.UI.Wizard
 {
