@@ -8,8 +8,8 @@ namespace LanShareAssistant.UI.Shares
     /// <summary>Lists live SMB sessions and offers to disconnect the selected one.</summary>
     public sealed class ConnectionListControl : CyberListView
     {
-        public event EventHandler? DisconnectRequested;
-        public SessionState? SelectedSession => SelectedItems.Count == 0 ? null : SelectedItems[0].Tag as SessionState;
+        public event EventHandler DisconnectRequested;
+        public SessionState SelectedSession => SelectedItems.Count == 0 ? null : SelectedItems[0].Tag as SessionState;
         public ConnectionListControl()
         {
             EmptyTitle = "暂无在线连接";

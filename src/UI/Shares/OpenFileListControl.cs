@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 using LanShareAssistant.Domain;
 using LanShareAssistant.UI.Theme;
@@ -8,8 +7,8 @@ namespace LanShareAssistant.UI.Shares
 {
     public sealed class OpenFileListControl : CyberListView
     {
-        public event EventHandler? CloseFileRequested;
-        public OpenFileState? SelectedFile => SelectedItems.Count == 0 ? null : SelectedItems[0].Tag as OpenFileState;
+        public event EventHandler CloseFileRequested;
+        public OpenFileState SelectedFile => SelectedItems.Count == 0 ? null : SelectedItems[0].Tag as OpenFileState;
         public OpenFileListControl()
         {
             EmptyTitle = "暂无打开的文件";

@@ -45,7 +45,7 @@ namespace LanShareAssistant.UI.Shares
             foreach (DataGridViewRow row in grid.Rows)
             {
                 var access = ParseAccess(Convert.ToString(row.Cells[2].Value));
-                if (access != AccessLevel.None) result.Add(new ShareAssignment { AccountSid = Convert.ToString(row.Tag)!, Access = access });
+                if (access != AccessLevel.None) result.Add(new ShareAssignment { AccountSid = Convert.ToString(row.Tag), Access = access });
             }
             if (result.Count == 0)
             {
@@ -55,6 +55,6 @@ namespace LanShareAssistant.UI.Shares
             Assignments = result; DialogResult = DialogResult.OK; Close();
         }
         private static string AccessText(AccessLevel access) => access == AccessLevel.ReadOnly ? "只读" : access == AccessLevel.ReadWrite ? "读写" : "禁止访问";
-        private static AccessLevel ParseAccess(string? value) => value == "只读" ? AccessLevel.ReadOnly : value == "读写" ? AccessLevel.ReadWrite : AccessLevel.None;
+        private static AccessLevel ParseAccess(string value) => value == "只读" ? AccessLevel.ReadOnly : value == "读写" ? AccessLevel.ReadWrite : AccessLevel.None;
     }
 }

@@ -8,10 +8,10 @@ namespace LanShareAssistant.UI.Shares
 {
     public sealed class ShareDetailControl : UserControl
     {
-        public event EventHandler? RemoveRequested, ConnectionGuideRequested, EditPermissionsRequested, RepairRequested, DisconnectRequested, CloseFileRequested;
-        public SessionState? SelectedSession => connections.SelectedSession;
-        public OpenFileState? SelectedFile => files.SelectedFile;
-        public Guid SelectedShareId => shares.SelectedItems.Count == 0 || shares.SelectedItems[0].Tag == null ? Guid.Empty : (Guid)shares.SelectedItems[0].Tag!;
+        public event EventHandler RemoveRequested, ConnectionGuideRequested, EditPermissionsRequested, RepairRequested, DisconnectRequested, CloseFileRequested;
+        public SessionState SelectedSession => connections.SelectedSession;
+        public OpenFileState SelectedFile => files.SelectedFile;
+        public Guid SelectedShareId => shares.SelectedItems.Count == 0 || shares.SelectedItems[0].Tag == null ? Guid.Empty : (Guid)shares.SelectedItems[0].Tag;
         private readonly ListView shares = new CyberListView { EmptyTitle = "让文件开始共享", EmptyDescription = "点击右上角“创建共享”，添加文件夹、磁盘分区或挂载卷。", EmptyIcon = CyberIconKind.Shares };
         private readonly ConnectionListControl connections = new ConnectionListControl();
         private readonly OpenFileListControl files = new OpenFileListControl();
@@ -58,13 +58,13 @@ namespace LanShareAssistant.UI.Shares
             }
             if (shares.Items.Count > 0)
             {
-                var restored = shares.Items.Cast<ListViewItem>().FirstOrDefault(item => item.Tag != null && (Guid)item.Tag! == previouslySelected) ?? shares.Items[0];
+                var restored = shares.Items.Cast<ListViewItem>().FirstOrDefault(item => item.Tag != null && (Guid)item.Tag == previouslySelected) ?? shares.Items[0];
                 restored.Selected = true; restored.Focused = true;
             }
             permissions.Items.Clear();
             foreach (var share in state.Shares) foreach (var assignment in share.Assignments)
             {
-                ManagedAccount? account = null; foreach (var candidate in state.Accounts) if (candidate.Sid == assignment.AccountSid) { account = candidate; break; }
+                ManagedAccount account = null; foreach (var candidate in state.Accounts) if (candidate.Sid == assignment.AccountSid) { account = candidate; break; }
                 var item = new ListViewItem(share.ShareName); item.SubItems.Add(account == null ? "未知账号" : account.UserName); item.SubItems.Add(assignment.Access == AccessLevel.ReadWrite ? "读写" : "只读"); permissions.Items.Add(item);
             }
             var selectedSession = SelectedSession?.SessionId;
