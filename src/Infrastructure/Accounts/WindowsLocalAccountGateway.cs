@@ -28,7 +28,7 @@ namespace LanShareAssistant.Infrastructure.Accounts
                     {
                         usri1_name = namePointer,
                         usri1_password = passwordBuffer.Pointer,
-                        usri1_priv = 1,
+                        usri1_priv = NetApiNative.USER_PRIV_USER,
                         usri1_comment = commentPointer,
                         usri1_flags = NetApiNative.UF_SCRIPT | NetApiNative.UF_NORMAL_ACCOUNT
                     };
@@ -36,7 +36,7 @@ namespace LanShareAssistant.Infrastructure.Accounts
                     Marshal.StructureToPtr(info, infoPointer, false);
                     int parameterError;
                     int status = NetApiNative.NetUserAdd(null, 1, infoPointer, out parameterError);
-                    if (status != 0) return Failure<ManagedAccount>(status, "创建本地账号失败。参数位置：" + parameterError);
+                    if (status != NetApiNative.NERR_Success) return Failure<ManagedAccount>(status, "创建本地账号失败。参数位置：" + parameterError);
                 }
 
                 SecurityIdentifier sid;
@@ -44,7 +44,7 @@ namespace LanShareAssistant.Infrastructure.Accounts
                 catch (Exception exception)
                 {
                     int cleanupStatus = NetApiNative.NetUserDel(null, userName);
-                    if (cleanupStatus == 0) return OperationResult<ManagedAccount>.Failure("SID_LOOKUP_FAILED", "无法读取新账号 SID；新账号已删除。" + exception.Message);
+                    if (cleanupStatus == NetApiNative.NERR_Success) return OperationResult<ManagedAccount>.Failure("SID_LOOKUP_FAILED", "无法读取新账号 SID；新账号已删除。" + exception.Message);
                     OperationResult<ManagedAccount> failed = OperationResult<ManagedAccount>.Failure("SID_LOOKUP_FAILED", "无法读取新账号 SID，且新账号删除失败，账号可能仍然存在。" + exception.Message);
                     failed.Details.Add("NetUserDel 返回状态：" + cleanupStatus);
                     return failed;
@@ -82,7 +82,7 @@ namespace LanShareAssistant.Infrastructure.Accounts
                     Marshal.StructureToPtr(info, pointer, false);
                     int parameterError;
                     int status = NetApiNative.NetUserSetInfo(null, userName, 1003, pointer, out parameterError);
-                    return status == 0 ? OperationResult.Success() : Failure(status, "重置账号密码失败。参数位置：" + parameterError);
+                    return status == NetApiNative.NERR_Success ? OperationResult.Success() : Failure(status, "重置账号密码失败。参数位置：" + parameterError);
                 }
             }
             finally
@@ -97,7 +97,7 @@ namespace LanShareAssistant.Infrastructure.Accounts
             OperationResult ownership = VerifyOwnership(sid, out userName);
             if (!ownership.Succeeded) return ownership;
             int status = NetApiNative.NetUserDel(null, userName);
-            return status == 0 ? OperationResult.Success() : Failure(status, "删除本地账号失败。");
+            return status == NetApiNative.NERR_Success ? OperationResult.Success() : Failure(status, "删除本地账号失败。");
         }
 
         public ManagedAccount FindBySid(SecurityIdentifier sid)
@@ -111,7 +111,7 @@ namespace LanShareAssistant.Infrastructure.Accounts
             try
             {
                 int status = NetApiNative.NetUserGetInfo(null, userName, 1, out pointer);
-                if (status != 0) return null;
+                if (status != NetApiNative.NERR_Success) return null;
                 NetApiNative.USER_INFO_1 info = (NetApiNative.USER_INFO_1)Marshal.PtrToStructure(pointer, typeof(NetApiNative.USER_INFO_1));
                 string comment = Marshal.PtrToStringUni(info.usri1_comment) ?? string.Empty;
                 Guid accountId;
@@ -139,7 +139,7 @@ namespace LanShareAssistant.Infrastructure.Accounts
             try
             {
                 int status = NetApiNative.NetUserGetInfo(null, userName, 1, out current);
-                if (status != 0) return Failure(status, "读取账号状态失败。");
+                if (status != NetApiNative.NERR_Success) return Failure(status, "读取账号状态失败。");
                 NetApiNative.USER_INFO_1 info = (NetApiNative.USER_INFO_1)Marshal.PtrToStructure(current, typeof(NetApiNative.USER_INFO_1));
                 int flags = disabled ? info.usri1_flags | NetApiNative.UF_ACCOUNTDISABLE : info.usri1_flags & ~NetApiNative.UF_ACCOUNTDISABLE;
                 NetApiNative.USER_INFO_1008 state = new NetApiNative.USER_INFO_1008 { usri1008_flags = flags };
@@ -147,7 +147,7 @@ namespace LanShareAssistant.Infrastructure.Accounts
                 Marshal.StructureToPtr(state, update, false);
                 int parameterError;
                 status = NetApiNative.NetUserSetInfo(null, userName, 1008, update, out parameterError);
-                return status == 0 ? OperationResult.Success() : Failure(status, "修改账号状态失败。参数位置：" + parameterError);
+                return status == NetApiNative.NERR_Success ? OperationResult.Success() : Failure(status, "修改账号状态失败。参数位置：" + parameterError);
             }
             finally
             {

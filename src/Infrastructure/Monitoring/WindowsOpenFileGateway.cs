@@ -25,7 +25,7 @@ namespace LanShareAssistant.Infrastructure.Monitoring
                 {
                     int read;
                     int total;
-                    status = NetApiNative.NetFileEnum(null, null, null, 3, out buffer, -1, out read, out total, ref resume);
+                    status = NetApiNative.NetFileEnum(null, null, null, 3, out buffer, NetApiNative.MAX_PREFERRED_LENGTH, out read, out total, ref resume);
                     if (status != NetApiNative.NERR_Success && status != NetApiNative.ERROR_MORE_DATA)
                     {
                         return CollectorResult<IList<OpenFileState>>.Failure("WIN32_" + status, "读取 SMB 打开文件失败：" + new Win32Exception(status).Message);

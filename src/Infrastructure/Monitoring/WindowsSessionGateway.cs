@@ -28,7 +28,7 @@ namespace LanShareAssistant.Infrastructure.Monitoring
                 {
                     int read;
                     int total;
-                    status = NetApiNative.NetSessionEnum(null, null, null, 10, out buffer, -1, out read, out total, ref resume);
+                    status = NetApiNative.NetSessionEnum(null, null, null, 10, out buffer, NetApiNative.MAX_PREFERRED_LENGTH, out read, out total, ref resume);
                     if (status != NetApiNative.NERR_Success && status != NetApiNative.ERROR_MORE_DATA)
                     {
                         return CollectorResult<IList<SessionState>>.Failure("WIN32_" + status, "读取 SMB 会话失败：" + new Win32Exception(status).Message);

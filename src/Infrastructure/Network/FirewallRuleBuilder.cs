@@ -19,9 +19,9 @@ namespace LanShareAssistant.Infrastructure.Network
                 Protocol = 6,
                 LocalPorts = "445",
                 RemoteAddresses = "LocalSubnet",
-                Profiles = 2,
-                Direction = 1,
-                Action = 1,
+                Profiles = FirewallProfiles.Private,
+                Direction = FirewallDirection.Inbound,
+                Action = FirewallAction.Allow,
                 Enabled = true
             };
         }

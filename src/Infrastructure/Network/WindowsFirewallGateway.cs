@@ -162,9 +162,9 @@ namespace LanShareAssistant.Infrastructure.Network
             if (spec.Protocol != 6
                 || spec.LocalPorts != "445"
                 || spec.RemoteAddresses != "LocalSubnet"
-                || spec.Profiles != 2
-                || spec.Direction != 1
-                || spec.Action != 1
+                || spec.Profiles != FirewallProfiles.Private
+                || spec.Direction != FirewallDirection.Inbound
+                || spec.Action != FirewallAction.Allow
                 || !spec.Enabled)
             {
                 return OperationResult.Failure("FIREWALL_SCOPE_REJECTED", "防火墙规则只能开放专用网络、本地子网的 TCP 445 入站访问。");
@@ -175,8 +175,8 @@ namespace LanShareAssistant.Infrastructure.Network
         internal static bool IsOwnedRule(FirewallRuleSpec spec, string expectedName)
         {
             if (spec == null || string.IsNullOrEmpty(expectedName) || !expectedName.StartsWith(RuleNamePrefix, StringComparison.Ordinal) || spec.Grouping != ToolGrouping) return false;
-            var machineSuffix = expectedName.Substring(RuleNamePrefix.Length);
-            return machineSuffix.Length > 0 && spec.Description == DescriptionPrefix + machineSuffix;
+            var installationId = expectedName.Substring(RuleNamePrefix.Length);
+            return installationId.Length > 0 && spec.Description == DescriptionPrefix + installationId;
         }
 
         private static bool Matches(FirewallRuleSpec actual, FirewallRuleSpec expected)

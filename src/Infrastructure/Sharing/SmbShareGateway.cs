@@ -29,10 +29,10 @@ namespace LanShareAssistant.Infrastructure.Sharing
             List<ShareSecurityGrant> list = new List<ShareSecurityGrant>(grants);
             RawAcl dacl = new RawAcl(GenericAcl.AclRevision, list.Count + 1);
             SecurityIdentifier owner = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-            AddAllow(dacl, owner, 0x1F01FF);
+            AddAllow(dacl, owner, ShareAccessMasks.FullControl);
             foreach (ShareSecurityGrant grant in list) if (grant.Access != AccessLevel.None)
             {
-                int mask = grant.Access == AccessLevel.ReadOnly ? 0x1200A9 : 0x1301BF;
+                int mask = grant.Access == AccessLevel.ReadOnly ? ShareAccessMasks.Read : ShareAccessMasks.Change;
                 AddAllow(dacl, grant.Sid, mask);
             }
             return new RawSecurityDescriptor(ControlFlags.DiscretionaryAclPresent | ControlFlags.SelfRelative,
@@ -107,9 +107,9 @@ namespace LanShareAssistant.Infrastructure.Sharing
                 List<FileSystemAccessRule> explicitRules = new List<FileSystemAccessRule>();
                 foreach (FileSystemAccessRule item in rules) explicitRules.Add(item);
                 FileSystemAccessRule existingManaged = null;
-                OperationResult armed = EvaluateExplicitRules(explicitRules, sid,
+                OperationResult evaluation = EvaluateExplicitRules(explicitRules, sid,
                     previousAccess, out existingManaged);
-                if (!armed.Succeeded) return armed;
+                if (!evaluation.Succeeded) return evaluation;
                 if (existingManaged != null) security.RemoveAccessRuleSpecific(existingManaged);
                 if (nextAccess != AccessLevel.None) security.AddAccessRule(BuildRule(sid, nextAccess));
                 System.IO.Directory.SetAccessControl(path, security);
@@ -235,7 +235,7 @@ namespace LanShareAssistant.Infrastructure.Sharing
                 {
                     int entries;
                     int total;
-                    status = NetApiNative.NetShareEnum(null, 502, out buffer, -1, out entries, out total, ref resume);
+                    status = NetApiNative.NetShareEnum(null, 502, out buffer, NetApiNative.MAX_PREFERRED_LENGTH, out entries, out total, ref resume);
                     if (status != 0 && status != ErrorMoreData)
                         throw new Win32Exception(status, "枚举 SMB 共享失败。");
                     int size = Marshal.SizeOf(typeof(NetApiNative.SHARE_INFO_502));
