@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace LanShareAssistant.UI.Theme
 {
     /// <summary>
-    /// A flat, themed option selector. Native drop-down chrome cannot follow the dark
+    /// A flat, themed option selector. Native drop-down chrome cannot follow the
     /// theme reliably, so the options are shown in a themed context menu anchored below
     /// the control and at least as wide as it. Callers can use
     /// SelectedIndex/SelectedItem/Items as with a ComboBox.
