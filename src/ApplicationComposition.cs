@@ -485,19 +485,19 @@ namespace LanShareAssistant
             TryBeginInvoke(mainForm, () => mainForm.SetUpdateStatus("正在检查…", StatusKind.Busy, false));
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
-                OperationResult<UpdateCheck> checked_;
-                try { checked_ = updates.Check(); }
-                catch (Exception exception) { checked_ = OperationResult<UpdateCheck>.Failure("UPDATE_CHECK_FAILED", exception.Message); }
+                OperationResult<UpdateCheck> checkOutcome;
+                try { checkOutcome = updates.Check(); }
+                catch (Exception exception) { checkOutcome = OperationResult<UpdateCheck>.Failure("UPDATE_CHECK_FAILED", exception.Message); }
                 Interlocked.Exchange(ref updateCheckRunning, 0);
                 TryBeginInvoke(mainForm, () =>
                 {
-                    if (!checked_.Succeeded)
+                    if (!checkOutcome.Succeeded)
                     {
                         mainForm.SetUpdateStatus("更新检查失败", StatusKind.Warning, false);
-                        if (interactive) MessageBox.Show(mainForm, checked_.Message, "更新检查失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        if (interactive) MessageBox.Show(mainForm, checkOutcome.Message, "更新检查失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
-                    UpdateCheck result = checked_.Value;
+                    UpdateCheck result = checkOutcome.Value;
                     if (!result.UpdateAvailable)
                     {
                         mainForm.SetUpdateStatus("已是最新版", StatusKind.Normal, false);
@@ -961,12 +961,12 @@ namespace LanShareAssistant
                 if (smbGateway.Find(target.ShareName) != null)
                     throw new InvalidOperationException("Windows 中已存在同名共享：“" + target.ShareName + "”。");
                 string rootPath = Path.GetPathRoot(target.TargetPath);
-                VolumeState management = volumes
+                VolumeState containingVolume = volumes
                     .Where(item => item.Identity != null && IsSameOrChildPath(target.TargetPath, item.CurrentMountPath ?? item.CurrentDriveLetter))
                     .OrderByDescending(item => (item.CurrentMountPath ?? item.CurrentDriveLetter ?? string.Empty).Length)
                     .FirstOrDefault();
-                string volumeMount = management == null ? rootPath : management.CurrentMountPath ?? management.CurrentDriveLetter + "\\";
-                bool usbBacked = management != null && management.IsRemovable;
+                string volumeMount = containingVolume == null ? rootPath : containingVolume.CurrentMountPath ?? containingVolume.CurrentDriveLetter + "\\";
+                bool usbBacked = containingVolume != null && containingVolume.IsRemovable;
                 bool wholeVolume = PathsEqual(target.TargetPath, volumeMount);
                 ShareCreateCommand command = new ShareCreateCommand
                 {
@@ -976,12 +976,12 @@ namespace LanShareAssistant
                     TargetPath = target.TargetPath,
                     WholeVolumeConfirmed = wholeVolume,
                     UsesStableMount = usbBacked,
-                    Volume = management == null ? null : management.Identity,
+                    Volume = containingVolume == null ? null : containingVolume.Identity,
                     RelativePath = usbBacked && !wholeVolume ? target.TargetPath.Substring(volumeMount.Length) : string.Empty,
-                    SupportsFileSystemAcls = management == null || SupportsAcls(management.Identity == null ? null : management.Identity.FileSystem),
+                    SupportsFileSystemAcls = containingVolume == null || SupportsAcls(containingVolume.Identity == null ? null : containingVolume.Identity.FileSystem),
                     FirewallRule = firewall,
                     FirewallRulePreviouslyExisted = firewallExisted,
-                    StableMountPreviouslyExisted = usbBacked && stableMountsInCurrentState.Contains(management.Identity.VolumeGuid),
+                    StableMountPreviouslyExisted = usbBacked && stableMountsInCurrentState.Contains(containingVolume.Identity.VolumeGuid),
                 };
                 foreach (WizardAccountRow account in wizard.Model.Accounts)
                 {
@@ -992,7 +992,7 @@ namespace LanShareAssistant
                 }
                 result.Add(command);
                 firewallExisted = true;
-                if (usbBacked) stableMountsInCurrentState.Add(management.Identity.VolumeGuid);
+                if (usbBacked) stableMountsInCurrentState.Add(containingVolume.Identity.VolumeGuid);
             }
             return result;
         }

@@ -85,10 +85,10 @@ namespace LanShareAssistant.Application.Monitoring
                 CollectorResult<IList<SessionState>> combinedSessions = securityResult.Status == CollectorStatus.Success
                     ? CollectorResult<IList<SessionState>>.Success(EnrichSecurity(securityResult.Value, fileResult))
                     : sessionResult;
-                RuntimeSnapshot current;
-                lock (snapshotLock) { current = previous; }
+                RuntimeSnapshot previousSnapshot;
+                lock (snapshotLock) { previousSnapshot = previous; }
                 RuntimeSnapshot snapshot = new SnapshotBuilder().Build(
-                    clock.UtcNow, current, combinedSessions, fileResult, performanceResult);
+                    clock.UtcNow, previousSnapshot, combinedSessions, fileResult, performanceResult);
                 if (securityResult.Status != CollectorStatus.Success
                     && !string.IsNullOrWhiteSpace(securityResult.Message))
                 {
@@ -130,9 +130,9 @@ namespace LanShareAssistant.Application.Monitoring
                     matches = openFiles.Value.Where(file =>
                         file.ClientName == session.ClientName && file.UserName == session.UserName);
                 }
-                List<OpenFileState> sets = matches.ToList();
-                session.Signed = ConsistentValue(sets, true);
-                session.Encrypted = ConsistentValue(sets, false);
+                List<OpenFileState> matchedFiles = matches.ToList();
+                session.Signed = ConsistentValue(matchedFiles, true);
+                session.Encrypted = ConsistentValue(matchedFiles, false);
             }
             return result;
         }

@@ -2,6 +2,7 @@ using System.Linq;
 using LanShareAssistant.Contracts;
 using LanShareAssistant.Domain;
 using LanShareAssistant.Application.Transactions;
+using LanShareAssistant.Application.Validation;
 
 namespace LanShareAssistant.Application.Shares
 {
@@ -26,9 +27,9 @@ namespace LanShareAssistant.Application.Shares
     {
         private readonly IVolumeGateway volumes; private readonly IFileSystemAclGateway fileAcls; private readonly ISmbShareGateway shares; private readonly IFirewallGateway firewall;
         private readonly IShareVerifier verifier; private readonly IStateStore stateStore; private readonly IRecoveryJournal journal;
-        private readonly global::LanShareAssistant.Application.Validation.TargetPathValidator targetPaths;
+        private readonly TargetPathValidator targetPaths;
         public ShareCoordinator(IVolumeGateway volumes, IFileSystemAclGateway fileAcls, ISmbShareGateway shares, IFirewallGateway firewall, IShareVerifier verifier, IStateStore stateStore, IRecoveryJournal journal) : this(volumes, fileAcls, shares, firewall, verifier, stateStore, journal, CreateDefaultTargetValidator()) { }
-        internal ShareCoordinator(IVolumeGateway volumes, IFileSystemAclGateway fileAcls, ISmbShareGateway shares, IFirewallGateway firewall, IShareVerifier verifier, IStateStore stateStore, IRecoveryJournal journal, global::LanShareAssistant.Application.Validation.TargetPathValidator targetPaths)
+        internal ShareCoordinator(IVolumeGateway volumes, IFileSystemAclGateway fileAcls, ISmbShareGateway shares, IFirewallGateway firewall, IShareVerifier verifier, IStateStore stateStore, IRecoveryJournal journal, TargetPathValidator targetPaths)
         {
             this.volumes = volumes; this.fileAcls = fileAcls; this.shares = shares; this.firewall = firewall; this.verifier = verifier; this.stateStore = stateStore; this.journal = journal; this.targetPaths = targetPaths;
         }
@@ -57,13 +58,12 @@ namespace LanShareAssistant.Application.Shares
             steps.Add(new TransactionStep("firewall", () => firewall.Ensure(command.FirewallRule).RequireSuccess(), () => { if (!command.FirewallRulePreviouslyExisted) firewall.Delete(command.FirewallRule.Name).RequireSuccess(); }));
             steps.Add(new TransactionStep("verify", () => verifier.Verify(command.ShareName, targetPath).RequireSuccess(), () => { }));
             steps.Add(new TransactionStep("state-save", () => { managed = BuildManagedShare(command, targetPath); state.Shares.Add(managed); try { stateStore.Save(state); } catch (System.Exception) { state.Shares.Remove(managed); throw; } }, () => { state.Shares.RemoveAll(item => item.ShareId == command.ShareId); stateStore.Save(state); }));
-            var outcome = new TransactionExecutor().Execute(System.Guid.NewGuid(), steps, journal);
-            return ToOperationResult(outcome);
+            return ToOperationResult(new TransactionExecutor().Execute(System.Guid.NewGuid(), steps, journal));
         }
 
         private static OperationResult CheckOverlap(string targetPath, AppState state)
         {
-            var conflicts = new global::LanShareAssistant.Application.Validation.ShareOverlapDetector().FindConflicts(targetPath, state.Shares.Where(item => !string.IsNullOrWhiteSpace(item.StableTargetPath)).Select(item => item.StableTargetPath));
+            var conflicts = new ShareOverlapDetector().FindConflicts(targetPath, state.Shares.Where(item => !string.IsNullOrWhiteSpace(item.StableTargetPath)).Select(item => item.StableTargetPath));
             return conflicts.Count == 0 ? OperationResult.Success() : OperationResult.Failure("SHARE_PATH_OVERLAP", "共享目标与已有共享存在父子路径重叠。");
         }
 
@@ -115,10 +115,10 @@ namespace LanShareAssistant.Application.Shares
             return OperationResult.Success();
         }
 
-        private static global::LanShareAssistant.Application.Validation.TargetPathValidator CreateDefaultTargetValidator()
+        private static TargetPathValidator CreateDefaultTargetValidator()
         {
             var windows = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
-            return new global::LanShareAssistant.Application.Validation.TargetPathValidator(System.IO.Path.GetPathRoot(windows), new[] { windows, System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) });
+            return new TargetPathValidator(System.IO.Path.GetPathRoot(windows), new[] { windows, System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) });
         }
 
         private static void ValidateRelativePath(string relativePath)

@@ -51,8 +51,8 @@ namespace LanShareAssistant.Application.Validation
                 if (reparsePointProbe(full)) errors.Add("共享路径或其父目录包含目录联接点/符号链接，无法安全确认真实目标。");
             }
             catch (Exception ex) { errors.Add("无法检查共享路径的重解析点：" + ex.Message); }
-            var root2 = Path.GetPathRoot(full);
-            var driveRoot = root2 != null && root2.Equals(full, StringComparison.OrdinalIgnoreCase);
+            var pathRoot = Path.GetPathRoot(full);
+            var driveRoot = pathRoot != null && pathRoot.Equals(full, StringComparison.OrdinalIgnoreCase);
             var identified = !string.IsNullOrWhiteSpace(volume);
             return new ValidationResult(errors.Count == 0, driveRoot || identified, errors);
         }

@@ -197,15 +197,15 @@ namespace LanShareAssistant.Infrastructure.Devices
             {
                 return false;
             }
-            StringBuilder volumeName = new StringBuilder(261);
+            StringBuilder volumeLabel = new StringBuilder(261);
             StringBuilder fileSystemName = new StringBuilder(32);
             uint ignoredLength;
             uint ignoredFlags;
-            bool ok = VolumeNative.GetVolumeInformation(EnsureTrailingSlash(root), volumeName, volumeName.Capacity, out serial, out ignoredLength, out ignoredFlags, fileSystemName, fileSystemName.Capacity);
+            bool ok = VolumeNative.GetVolumeInformation(EnsureTrailingSlash(root), volumeLabel, volumeLabel.Capacity, out serial, out ignoredLength, out ignoredFlags, fileSystemName, fileSystemName.Capacity);
             if (ok)
             {
                 fileSystem = fileSystemName.ToString();
-                label = volumeName.ToString();
+                label = volumeLabel.ToString();
             }
             return ok;
         }

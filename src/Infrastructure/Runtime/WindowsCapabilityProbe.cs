@@ -100,7 +100,7 @@ namespace LanShareAssistant.Infrastructure.Runtime
 
         private static bool ReadServerBoolean(string name, bool defaultValue)
         {
-            try { using (RegistryKey view = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters")) { object value = view == null ? null : view.GetValue(name); return value == null ? defaultValue : Convert.ToInt32(value) != 0; } }
+            try { using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters")) { object value = key == null ? null : key.GetValue(name); return value == null ? defaultValue : Convert.ToInt32(value) != 0; } }
             catch (Exception) { return false; }
         }
 

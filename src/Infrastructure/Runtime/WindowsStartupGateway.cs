@@ -43,7 +43,7 @@ namespace LanShareAssistant.Infrastructure.Runtime
                     Description = (string)registration.Description,
                     Executable = (string)action.Path,
                     Arguments = (string)action.Arguments,
-                    RunHighest = (bool)(principal.RunLevel == 1)
+                    RunHighest = principal.RunLevel == 1
                 };
             }
             finally
@@ -218,8 +218,8 @@ namespace LanShareAssistant.Infrastructure.Runtime
                 return false;
             }
 
-            string value = name.Substring(NamePrefix.Length);
-            return value.Length > 0 && spec.Description == DescriptionPrefix + value;
+            string installationId = name.Substring(NamePrefix.Length);
+            return installationId.Length > 0 && spec.Description == DescriptionPrefix + installationId;
         }
 
         private static bool Matches(StartupTaskSpec left, StartupTaskSpec right)

@@ -52,8 +52,8 @@ namespace LanShareAssistant.UI.Theme
             }
             Color text = Enabled ? ForeColor : UiTheme.Muted;
             var rect = new Rectangle(1, 1, Math.Max(1, Width - 3), Math.Max(1, Height - 3));
-            float sc = g.DpiX / 96F;
-            using (var path = UiTheme.RoundedPath(rect, (int)(8 * sc)))
+            float scale = g.DpiX / 96F;
+            using (var path = UiTheme.RoundedPath(rect, (int)(8 * scale)))
             using (var brush = new SolidBrush(fill))
             {
                 g.FillPath(brush, path);
@@ -61,20 +61,20 @@ namespace LanShareAssistant.UI.Theme
                     using (var pen = new Pen(UiTheme.Border)) g.DrawPath(pen, path);
             }
             if (tab && selected)
-                using (var line = new Pen(UiTheme.Primary, 2 * sc))
-                    g.DrawLine(line, 14 * sc, Height - 2, Width - 14 * sc, Height - 2);
+                using (var line = new Pen(UiTheme.Primary, 2 * scale))
+                    g.DrawLine(line, 14 * scale, Height - 2, Width - 14 * scale, Height - 2);
             if (Focused && ShowFocusCues)
-                using (var focus = UiTheme.RoundedPath(Rectangle.Inflate(rect, -3, -3), (int)(6 * sc)))
+                using (var focus = UiTheme.RoundedPath(Rectangle.Inflate(rect, -3, -3), (int)(6 * scale)))
                 using (var focusPen = new Pen(primary ? Color.White : UiTheme.Primary)) { focusPen.DashStyle = DashStyle.Dot; g.DrawPath(focusPen, focus); }
-            int icon = IconKind.HasValue || Image != null ? (int)(18 * sc) : 0;
-            int gap = icon > 0 ? (int)(8 * sc) : 0;
+            int icon = IconKind.HasValue || Image != null ? (int)(18 * scale) : 0;
+            int gap = icon > 0 ? (int)(8 * scale) : 0;
             // Center the icon, gap and measured label together so they read as one action target.
             var textSize = TextRenderer.MeasureText(g, Text, Font, Size.Empty,
                 TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
             int horizontalBleed = nav ? 14 : 10;
             int availableWidth = Width - horizontalBleed * 2;
             int contentWidth = Math.Min(availableWidth, textSize.Width + icon + gap);
-            int left = nav || TextAlign == ContentAlignment.MiddleLeft ? Math.Max(Padding.Left, (int)(14 * sc)) : Math.Max(horizontalBleed, (Width - contentWidth) / 2);
+            int left = nav || TextAlign == ContentAlignment.MiddleLeft ? Math.Max(Padding.Left, (int)(14 * scale)) : Math.Max(horizontalBleed, (Width - contentWidth) / 2);
             if (IconKind.HasValue) CyberIcons.Draw(g, IconKind.Value, new RectangleF(left, (Height - icon) / 2F, icon, icon), text);
             else if (Image != null) g.DrawImage(Image, new Rectangle(left, (Height - icon) / 2, icon, icon));
             var textBounds = new Rectangle(left + icon + gap, 0, Math.Max(0, Width - left - icon - gap - horizontalBleed), Height);

@@ -227,8 +227,8 @@ namespace LanShareAssistant.UI.Wizard
         {
             ValidateCurrent();
             if (delta > 0 && !model.CanGoNext) return;
-            var next = Math.Max(0, Math.Min(steps.Count - 1, (int)model.CurrentStep + delta));
-            model.CurrentStep = (WizardStep)next;
+            var stepIndex = Math.Max(0, Math.Min(steps.Count - 1, (int)model.CurrentStep + delta));
+            model.CurrentStep = (WizardStep)stepIndex;
             ShowStep();
         }
 
